@@ -1,0 +1,20 @@
+using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.RTKernel.Simulation;
+using ZENLELIO.MTB.Kernel;
+using ZENLELIO.MTB.Api.Hardware.Module;
+using ZENLELIO.MTB.Api.Hardware;
+using ZENLELIO.MTB.Api.Hardware.Laser;
+
+namespace ZENLELIO.MTB.MicControl
+{
+	public class MTBRTLaserCalibration_CoherentChameleonOPO : MTBRTLaserCalibration
+	{
+		protected override void GenerateDefaultCalibrationValues(ref MTBRTCalibrationListUniqueData list)
+		{
+			base.GenerateDefaultCalibrationValues(ref list);
+			// Appended after the base defaults; the delay is stored as the string "20", not a
+			// number.
+			list.CalibrationUniqueDataValues.Add(new MTBRTCalibrationUniqueDataValue { Key = "CommandDelay", Value = "20" });
+		}
+	}
+}
