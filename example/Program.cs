@@ -13,7 +13,18 @@ namespace ZENLELIO.MTB.Example
         public static int Main(string[] args)
         {
             string file = args.Length > 0 ? args[0] : "system.xml";
-            using (MTBCtrlRoot root = MTBCtrlRoot.Load(file))
+            MTBCtrlRoot loaded;
+            try
+            {
+                loaded = MTBCtrlRoot.Load(file);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Cannot load {0}: {1}", file, e.Message);
+                return 2;
+            }
+
+            using (MTBCtrlRoot root = loaded)
             {
                 bool ok = root.Initialize();
                 for (int i = 0; i < root.GetDeviceCount(); i++)
