@@ -3,7 +3,6 @@ namespace ZENLELIO.MTB.MicControl
     using System;
     using System.Collections.Generic;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
 
     /// <summary>
     ///  implements the Airyscan Zoom Mag Calibration.
