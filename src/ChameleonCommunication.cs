@@ -3,8 +3,6 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 
-using ZENLELIO.MTB.RTKERNEL.MDS;
-
 namespace ZENLELIO.MTB.MicControl
 {
     /// <summary>

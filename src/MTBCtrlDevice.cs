@@ -116,5 +116,44 @@ namespace ZENLELIO.MTB.MicControl
         {
             return true;
         }
+
+        /// <summary>
+        /// True while the link to the device is open.
+        /// </summary>
+        public bool IsConnected { get; protected set; }
+
+        /// <summary>
+        /// False for a device that must not be driven.
+        /// </summary>
+        public virtual bool IsControllableDevice
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// The type that simulates this device class; none by default.
+        /// </summary>
+        public virtual System.Type GetSimulationDeviceType(string sClassName)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Sends a string to the device; a device without a string link sends nothing.
+        /// </summary>
+        public virtual bool Send(string message)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Sends a string to the device and reads its answer; a device without a string link
+        /// sends nothing.
+        /// </summary>
+        public virtual bool SendRead(string message, out string answer)
+        {
+            answer = string.Empty;
+            return false;
+        }
     }
 }

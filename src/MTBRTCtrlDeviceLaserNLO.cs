@@ -5,9 +5,6 @@ namespace ZENLELIO.MTB.MicControl
     using System.Reflection;
     using System.Xml;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
-    using ZENLELIO.MTB.MicControlKernel;
-    using ZENLELIO.MTB.MicControlKernelMDS;
 
     /// <summary>
     /// Implements the MTBRTCtrlDeviceLaserNLO for the LSM880

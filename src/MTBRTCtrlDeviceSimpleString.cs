@@ -6,7 +6,6 @@ namespace ZENLELIO.MTB.MicControl
     using System.Reflection;
     using System.Xml;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlKernelCan29;
 
     /// <summary>
     /// Implements the MTBRTCtrlDeviceSimpleString class.
