@@ -155,5 +155,27 @@ namespace ZENLELIO.MTB.MicControl
             answer = string.Empty;
             return false;
         }
+
+        /// <summary>
+        /// Identity of the device's embedded software; empty when not available.
+        /// </summary>
+        public virtual string GetApplicationName() { return string.Empty; }
+
+        public virtual string GetApplicationVersion() { return string.Empty; }
+
+        public virtual string GetApplicationDate() { return string.Empty; }
+
+        public virtual string GetBIOSName() { return string.Empty; }
+
+        public virtual string GetBIOSVersion() { return string.Empty; }
+
+        public virtual string GetBIOSDate() { return string.Empty; }
+
+        /// <summary>
+        /// CPU type of the device (subBus false) or of the device on its servo CAN (subBus true).
+        /// </summary>
+        public virtual string GetCPUType(bool subBus) { return string.Empty; }
+
+        public virtual string GetSerialNumber() { return string.Empty; }
     }
 }
