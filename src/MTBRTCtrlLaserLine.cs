@@ -1,0 +1,94 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    using System.Xml;
+    using ZENLELIO.MTB.Api;
+
+    /// <summary>
+    /// A laser line of a laser module: the light of one laser beam (&lt;BeamID&gt;) through an AOTF
+    /// channel. Its intensity is set in % of the channel's intensity.
+    /// </summary>
+    public class MTBRTCtrlLaserLine : MTBCtrlComponent
+    {
+        private MTBOnOff m_OnOff;
+
+        private double m_Intensity;
+
+        public MTBRTCtrlLaserLine(MTBCtrlDevice device)
+            : base(device)
+        {
+            IntensityScale = new MTBScale { Unit = "%", MinScaledValue = 0, MaxScaledValue = 100, MinADValue = 0, MaxADValue = 1000 };
+        }
+
+        public string BeamID { get; private set; }
+
+        /// <summary>
+        /// The line of the AOTF that carries this line's beam.
+        /// </summary>
+        public MTBRTCtrlAOTFLaserLine AOTFLaserLine { get; set; }
+
+        /// <summary>
+        /// The laser whose beam this line is.
+        /// </summary>
+        public MTBRTCtrlLaser Laser { get; set; }
+
+        /// <summary>
+        /// A line can be used while an AOTF channel is allocated to it.
+        /// </summary>
+        public bool IsActive
+        {
+            get { return AOTFLaserLine != null && AOTFLaserLine.AOTFChannel != null; }
+        }
+
+        public MTBScale IntensityScale { get; private set; }
+
+        public MTBOnOff OnOff
+        {
+            get { return m_OnOff; }
+        }
+
+        public double Intensity
+        {
+            get { return m_Intensity; }
+        }
+
+        public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
+        {
+            base.InitFromXML(node, toCompare);
+            BeamID = node["BeamID"].InnerText;
+        }
+
+        /// <summary>
+        /// The AD value of a position given in the unit of the intensity scale.
+        /// </summary>
+        public int GetPositionADValue(double position, string unit, MTBCmdSetModes mode)
+        {
+            if (unit != IntensityScale.Unit)
+            {
+                throw new MTBException(MTBResource.Instance.GetResString("errUnknownUnit"), MTBExceptionCode.MTBERR_FAIL, null, unit);
+            }
+            return IntensityScale.GetADValue(position);
+        }
+
+        /// <summary>
+        /// Takes on/off and intensity the line was set to by a setting.
+        /// </summary>
+        public void UpdateLaserLineParameters(MTBOnOff onOff, double intensity)
+        {
+            m_OnOff = onOff;
+            m_Intensity = intensity;
+        }
+
+        /// <summary>
+        /// Switches the line's AOTF channel; false when the line has none.
+        /// </summary>
+        public bool SetOnOff(MTBOnOff onOff, MTBCmdSetModes mode, int timeout)
+        {
+            if (!IsActive || !AOTFLaserLine.AOTFChannel.SetOnOff(onOff))
+            {
+                return false;
+            }
+            m_OnOff = onOff;
+            return true;
+        }
+    }
+}
