@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.Remoting;
 using log4net;
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.Tool;
 
 namespace ZENLELIO.MTB.MicControl
 {
