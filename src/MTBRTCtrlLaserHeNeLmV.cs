@@ -1,6 +1,5 @@
 using System.Xml;
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.Tool;
 using log4net;
 using System;
 
