@@ -1,6 +1,11 @@
 namespace ZENLELIO.MTB.MicControl
 {
+    using System.Collections.Generic;
+    using System.Threading;
+    using System.Xml;
+    using log4net;
     using ZENLELIO.MTB.Api;
+    using ZENLELIO.MTB.Simulation;
 
     /// <summary>
     /// A component of a device: it runs the start-up sequence the root calls, reports whether it
@@ -84,6 +89,106 @@ namespace ZENLELIO.MTB.MicControl
         {
             IsMonitoring = false;
             return true;
+        }
+
+        private static readonly ILog log = LogManager.GetLogger(typeof(MTBCtrlComponent));
+
+        /// <summary>
+        /// Set while no command is pending; a command resets it and sets it when it has settled.
+        /// </summary>
+        protected EventWaitHandle m_SettledEvent = new ManualResetEvent(true);
+
+        /// <summary>
+        /// The send modes each command (by its name, "SETPOSITION") is available in.
+        /// </summary>
+        protected Dictionary<string, MTBCmdSetModes> m_AvailableCmdSetModes = new Dictionary<string, MTBCmdSetModes>();
+
+        /// <summary>
+        /// The position a move heads for; int.MinValue while none is pending.
+        /// </summary>
+        protected int m_TargetPosition = int.MinValue;
+
+        protected int m_Motorization;
+
+        /// <summary>
+        /// Where the component stands in the light path: the components that follow it
+        /// (&lt;Successor&gt;ID&lt;/Successor&gt; in the configuration).
+        /// </summary>
+        protected MTBObservationPathNode m_ObservationPathNode = new MTBObservationPathNode();
+
+        private IMTBSimDevice m_SimulationDevice;
+
+        public WaitHandle SettledEvent
+        {
+            get { return m_SettledEvent; }
+        }
+
+        public int TargetPosition
+        {
+            get { return m_TargetPosition; }
+        }
+
+        public MTBExceptionCode LastErrorCode { get; set; }
+
+        /// <summary>
+        /// The node number of the component on the CAN bus (0 when it has none).
+        /// </summary>
+        public int CanID { get; protected set; }
+
+        public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
+        {
+            base.InitFromXML(node, toCompare);
+            if (node != null)
+            {
+                foreach (XmlNode successor in node.SelectNodes("Successor"))
+                {
+                    m_ObservationPathNode.SuccessorIDs.Add(successor.InnerText);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Finds the successors in the light path.
+        /// </summary>
+        public override void Init()
+        {
+            base.Init();
+            m_ObservationPathNode.Successors.Clear();
+            foreach (string id in m_ObservationPathNode.SuccessorIDs)
+            {
+                IMTBComponent successor = m_Device.Root.GetComponentFullConfig(id);
+                if (successor != null)
+                {
+                    m_ObservationPathNode.Successors.Add(successor);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Binds the component to the simulation object of its device (none when the device runs
+        /// on hardware).
+        /// </summary>
+        protected void InitSimulationComponent(XmlNode node, IMTBSimDevice simulationDevice, string canId, int motorization)
+        {
+            m_SimulationDevice = simulationDevice;
+        }
+
+        /// <summary>
+        /// Waits until the pending command has settled, unless it was sent asynchronously; false
+        /// when it did not settle within the timeout (ms).
+        /// </summary>
+        protected bool DoSynchronous(MTBCmdSetModes mode, int timeout = Timeout.Infinite)
+        {
+            return mode == MTBCmdSetModes.Asynchronous || m_SettledEvent.WaitOne(timeout);
+        }
+
+        /// <summary>
+        /// Reports an error of the component.
+        /// </summary>
+        protected void OnMTBError(MTBExceptionCode code, string message)
+        {
+            LastErrorCode = code;
+            log.Error(UniqueName + ": " + code + ": " + message);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using ZENLELIO.MTB.Api;
 using System.Xml;
 using ZENLELIO.MTB.MicControl.Calibration;
-using ZENLELIO.MTB.MicControl.Calibration.CalibrationStructs;
 
 namespace ZENLELIO.MTB.MicControl
 {

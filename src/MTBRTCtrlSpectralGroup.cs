@@ -907,7 +907,7 @@ namespace ZENLELIO.MTB.MicControl
                                     break_ = true;
                                     break;
                                 }
-                                if (m_Servos[kvp.Key].SetPositionCmdRaw(kvp.Value.TargetPosition, MTBCmdSetModes.Default))
+                                if (m_Servos[kvp.Key].SetPositionCmdRaw(kvp.Value.TargetPosition, MTBCmdSetModes.Default, 5000))
                                 {
                                     handles.Add(m_Servos[kvp.Key].SettledEvent);
                                     // The short pause gives the servo time to publish its new
@@ -1500,7 +1500,7 @@ namespace ZENLELIO.MTB.MicControl
                     kvp.Value.StopMonitoring(this.ClientID);
                     kvp.Value.StartMonitoring(this.ClientID);
                 }
-                kvp.Value.SetPositionCmdRaw(kvp.Value.MinPositionADValue, MTBCmdSetModes.Asynchronous);
+                kvp.Value.SetPositionCmdRaw(kvp.Value.MinPositionADValue, MTBCmdSetModes.Asynchronous, 5000);
             }
             // The mode becomes None immediately, while the servos may still be moving.
             this.OperationMode = MTBRTSpectralGroupOperationMode.None;

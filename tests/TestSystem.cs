@@ -11,18 +11,22 @@ namespace ZENLELIO.MTB.Tests
     /// </summary>
     internal static class TestSystem
     {
-        public static MTBCtrlRoot Load(string devices, string previousDevices = null)
+        /// <summary>
+        /// A directory given (a root's CalibrationDirectory) keeps the calibration files of a run before.
+        /// </summary>
+        public static MTBCtrlRoot Load(string devices, string previousDevices = null, string calibrationDirectory = null)
         {
-            string directory = Path.Combine(Path.GetTempPath(), "mtbtest-" + Guid.NewGuid().ToString("N"));
+            string directory = calibrationDirectory != null ? Path.GetDirectoryName(calibrationDirectory)
+                               : Path.Combine(Path.GetTempPath(), "mtbtest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             MTBCtrlRoot root = new MTBCtrlRoot();
             root.Load(Document(devices), previousDevices == null ? null : Document(previousDevices), directory);
             return root;
         }
 
-        public static MTBCtrlRoot Start(string devices)
+        public static MTBCtrlRoot Start(string devices, string calibrationDirectory = null)
         {
-            MTBCtrlRoot root = Load(devices);
+            MTBCtrlRoot root = Load(devices, null, calibrationDirectory);
             root.Initialize();
             return root;
         }
