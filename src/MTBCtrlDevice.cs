@@ -3,6 +3,7 @@ namespace ZENLELIO.MTB.MicControl
     using System.Collections.Generic;
     using System.Linq;
     using ZENLELIO.MTB.Api;
+    using ZENLELIO.MTB.Simulation;
 
     /// <summary>
     /// A device of the configuration: it holds its components and answers their lookups. The full
@@ -177,5 +178,13 @@ namespace ZENLELIO.MTB.MicControl
         public virtual string GetCPUType(bool subBus) { return string.Empty; }
 
         public virtual string GetSerialNumber() { return string.Empty; }
+
+        /// <summary>
+        /// The device for simulation; null unless a subclass creates one.
+        /// </summary>
+        public virtual IMTBSimDevice SimulationDevice
+        {
+            get { return null; }
+        }
     }
 }

@@ -29,14 +29,6 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public MTBCtrlCan29Device Can29Device { get; private set; }
 
-        /// <summary>
-        /// The device for simulation; null unless a subclass creates one.
-        /// </summary>
-        public virtual IMTBSimDevice SimulationDevice
-        {
-            get { return null; }
-        }
-
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
         {
             base.InitFromXML(node, toCompare);
