@@ -2,7 +2,6 @@ namespace ZENLELIO.MTB.MicControl
 {
     using System;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
 
     /// <summary>
     /// Implements the calibration for an AOTF

@@ -8,7 +8,6 @@ using ZENLELIO.MTB.Api;
 using System.Linq;
 using ZENLELIO.MTB.MicControl.Calibration;
 using System.Collections.Generic;
-using ZENLELIO.MTB.MicControl.DataCorrection;
 
 namespace ZENLELIO.MTB.MicControl
 {

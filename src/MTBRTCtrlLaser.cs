@@ -26,6 +26,8 @@ namespace ZENLELIO.MTB.MicControl
 
         protected bool m_HasOnOff;
 
+        private string m_ShutterID;
+
         protected bool m_IsWarmingUp;
 
         /// <summary>
@@ -55,6 +57,28 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_HasOnOff; }
         }
 
+        /// <summary>
+        /// The laser's shutter, a component of the same device (&lt;Shutter&gt;ID&lt;/Shutter&gt;);
+        /// null when it has none.
+        /// </summary>
+        public MTBRTCtrlInternalShutter LaserShutter
+        {
+            get { return m_ShutterID == null ? null : m_Device.GetComponentFullConfig(m_ShutterID) as MTBRTCtrlInternalShutter; }
+        }
+
+        /// <summary>
+        /// The laser's shutter as the host sees it.
+        /// </summary>
+        public IMTBComponent Shutter
+        {
+            get { return LaserShutter; }
+        }
+
+        public bool HasShutter
+        {
+            get { return LaserShutter != null; }
+        }
+
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
         {
             base.InitFromXML(node, toCompare);
@@ -64,6 +88,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             m_BeamIDs = node.SelectNodes("Beam").Cast<XmlNode>().Select(n => n.InnerText).ToList();
             m_FeatureIDs = node.SelectNodes("Feature").Cast<XmlNode>().Select(n => n.InnerText).ToList();
+            m_ShutterID = node["Shutter"] != null ? node["Shutter"].InnerText : null;
         }
 
         /// <summary>

@@ -1,13 +1,15 @@
 namespace ZENLELIO.MTB.MicControl
 {
+    using System;
     using System.Xml;
     using ZENLELIO.MTB.Api;
 
     /// <summary>
     /// A laser line of a laser module: the light of one laser beam (&lt;BeamID&gt;) through an AOTF
-    /// channel. Its intensity is set in % of the channel's intensity.
+    /// channel. Its position is its intensity; the scale with unit "%" (&lt;Scale Unit="%" .../&gt;)
+    /// gives the intensity the channel is set to.
     /// </summary>
-    public class MTBRTCtrlLaserLine : MTBCtrlComponent
+    public class MTBRTCtrlLaserLine : MTBCtrlContinual
     {
         private MTBOnOff m_OnOff;
 
@@ -16,7 +18,6 @@ namespace ZENLELIO.MTB.MicControl
         public MTBRTCtrlLaserLine(MTBCtrlDevice device)
             : base(device)
         {
-            IntensityScale = new MTBScale { Unit = "%", MinScaledValue = 0, MaxScaledValue = 100, MinADValue = 0, MaxADValue = 1000 };
         }
 
         public string BeamID { get; private set; }
@@ -39,7 +40,10 @@ namespace ZENLELIO.MTB.MicControl
             get { return AOTFLaserLine != null && AOTFLaserLine.AOTFChannel != null; }
         }
 
-        public MTBScale IntensityScale { get; private set; }
+        public MTBScale IntensityScale
+        {
+            get { return m_PositionScales["%"]; }
+        }
 
         public MTBOnOff OnOff
         {
@@ -58,15 +62,17 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The AD value of a position given in the unit of the intensity scale.
+        /// The AD value of a position given in the unit of one of the scales.
         /// </summary>
         public int GetPositionADValue(double position, string unit, MTBCmdSetModes mode)
         {
-            if (unit != IntensityScale.Unit)
+            MTBScale scale;
+            if (!m_PositionScales.TryGetValue(unit, out scale))
             {
                 throw new MTBException(MTBResource.Instance.GetResString("errUnknownUnit"), MTBExceptionCode.MTBERR_FAIL, null, unit);
             }
-            return IntensityScale.GetADValue(position);
+            return (int)Math.Round(scale.MinADValue + (position - scale.MinScaledValue) * (scale.MaxADValue - scale.MinADValue) /
+                                   (scale.MaxScaledValue - scale.MinScaledValue));
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace ZENLELIO.MTB.MicControl
                     foreach (MTBRTCalibrationListAotfLineValue aotfLine in aotfCalibrationValues.Values)
                     {
                         // Laser-Leitung prüfen
-                        MTBRTCtrlAOTFChannel c = aotf.Channels.Values.FirstOrDefault(a => a.AOTFLaserLine.Wavelength == aotfLine.WaveLength);
+                        MTBRTCtrlAOTFChannel c = aotf.Channels.Values.FirstOrDefault(a => a.AOTFLaserLine != null && a.AOTFLaserLine.Wavelength == aotfLine.WaveLength);
                         // Calibration lines whose wavelength matches no channel of this AOTF are
                         // skipped without error.
                         if (c != null)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.Tool;
 using ZENLELIO.MTB;
 
 namespace ZENLELIO.MTB.MicControl
