@@ -129,12 +129,16 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Takes the lasers, the laser lines and the main shutter from the module's device.
+        /// Takes the laser lines and the main shutter from the module's device, the lasers from it
+        /// and from the devices it holds (a laser on its own port device).
         /// </summary>
         public override void Init()
         {
-            List<IMTBComponent> components = Enumerable.Range(0, m_Device.GetComponentCount()).Select(m_Device.GetComponent).ToList();
-            m_Lasers = components.OfType<MTBRTCtrlLaser>().Cast<IMTBRTLaser>().ToArray();
+            List<IMTBComponent> components = Components(m_Device).ToList();
+            MTBCtrlRoot root = m_Device.Root;
+            m_Lasers = components.Concat(Enumerable.Range(0, root.GetDeviceCount()).Select(i => (MTBCtrlDevice)root.GetDevice(i))
+                                                   .Where(d => d.UniqueName == m_Device.ID + "." + d.ID).SelectMany(Components))
+                                 .OfType<MTBRTCtrlLaser>().Cast<IMTBRTLaser>().ToArray();
             foreach (MTBRTCtrlLaserLine line in components.OfType<MTBRTCtrlLaserLine>())
             {
                 m_CtrlLaserLines.Add(line.ID, line);
@@ -367,6 +371,11 @@ namespace ZENLELIO.MTB.MicControl
                 setting.AOTFSettings.Add(aotfSetting);
             }
             return setting;
+        }
+
+        private static IEnumerable<IMTBComponent> Components(MTBCtrlDevice device)
+        {
+            return Enumerable.Range(0, device.GetComponentCount()).Select(device.GetComponent);
         }
 
         /// <summary>
