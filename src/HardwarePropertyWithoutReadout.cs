@@ -50,8 +50,8 @@ namespace ZENLELIO.MTB.MicControl
             {
                 m_IsBusy = true;
                 // This copy is the only place the current value comes from, since nothing is read
-                // back.
-                CurrentValue = RequestedValue;
+                // back. The request is clamped to the range, as the value sent is.
+                CurrentValue = MakeValid(RequestedValue);
                 Reset();
             }
         }

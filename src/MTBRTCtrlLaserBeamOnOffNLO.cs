@@ -2,8 +2,6 @@ namespace ZENLELIO.MTB.MicControl
 {
     using System.Reflection;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlKernel;
-    using ZENLELIO.MTB.MicControlKernelMDS;
 
     /// <summary>
     /// Implements the MTBRTCtrlLaserBeamOnOffNLO class.

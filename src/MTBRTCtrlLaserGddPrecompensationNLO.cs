@@ -1,8 +1,6 @@
 namespace ZENLELIO.MTB.MicControl
 {
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlKernel;
-    using ZENLELIO.MTB.MicControlKernelMDS;
 
     /// <summary>
     /// Implements the GDD precompensation feature of the NLO laser

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using log4net;
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.MicControl.Featurebox;
 using ZENLELIO.MTB.MicControl.Calibration;
-using ZENLELIO.MTB.Systemservices;
-using ZENLELIO.MTB.Micscope.CZ.Can29;
-using ZENLELIO.MTB.MicControl.MDS;
 
 namespace ZENLELIO.MTB.MicControl
 {

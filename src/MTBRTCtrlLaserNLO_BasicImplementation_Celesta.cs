@@ -5,11 +5,7 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.MicControl.Featurebox;
 using ZENLELIO.MTB.MicControl.Calibration;
-using ZENLELIO.MTB.Systemservices;
-using ZENLELIO.MTB.Micscope.CZ.Can29;
-using ZENLELIO.MTB.MicControl.MDS;
 
 namespace ZENLELIO.MTB.MicControl
 {
@@ -178,11 +174,6 @@ namespace ZENLELIO.MTB.MicControl
 
                 SetLaserState(MTBRTLaserStates.NotInstalled | MTBRTLaserStates.NotConnected);
 
-                // The beam map is still empty on the first Init, because beams are registered
-                // below, so no beam states are set here then.
-                foreach (int beamID in m_MapBeamID2Index.Keys)
-                    SetLaserStateForBeam(beamID, MTBRTLaserStates.NotInstalled | MTBRTLaserStates.NotConnected);
-
 				if ((m_Accessibility & (MTBAccessibility.MTBHardwareAvailable | MTBAccessibility.MTBEmulated)) == 0)
 					m_Accessibility |= MTBAccessibility.MTBEmulated;
 			}
@@ -225,6 +216,13 @@ namespace ZENLELIO.MTB.MicControl
 
 					beam.SetControllingLaser(this, beamID);
 				}
+			}
+
+			// Offline, the registered beams are marked not installed and not connected too.
+			if (IsOffline)
+			{
+				foreach (int beamID in m_MapBeamID2Index.Keys)
+					SetLaserStateForBeam(beamID, MTBRTLaserStates.NotInstalled | MTBRTLaserStates.NotConnected);
 			}
 
 			// Initialize internal components

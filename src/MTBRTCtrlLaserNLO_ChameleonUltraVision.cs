@@ -184,6 +184,14 @@ namespace ZENLELIO.MTB.MicControl
             // with the same bits raise no events.
             if (oldState != newState)
                 OnStateChanged(newState);
+
+            // The power changer reads 1 while any power bit is set; a flip is reported to it.
+            int newPower = (newState & InternalState.Mask_PowerOn) == 0 ? 0 : 1;
+            if (((oldState & InternalState.Mask_PowerOn) == 0 ? 0 : 1) != newPower)
+            {
+                OnInternalChangerPositionChanged(InternalChangerID_PowerOnOff, newPower);
+                OnInternalChangerPositionSettled(InternalChangerID_PowerOnOff, newPower);
+            }
         }
         #endregion
 
@@ -276,9 +284,8 @@ namespace ZENLELIO.MTB.MicControl
             if (IsGddPositioning())
                 newState |= InternalState.GddBusy;
 
-            // Peak hold status is only polled while neither mode locked nor tuning. So while mode
-            // locked, CavityPeakHold stays clear and the pump value is not refreshed.
-            if ((newState & (InternalState.ModeLocked | InternalState.Tuning)) == 0)
+            // Peak hold status is only polled while mode locked and not tuning.
+            if ((newState & (InternalState.ModeLocked | InternalState.Tuning)) == InternalState.ModeLocked)
             {
                 if (ReadIntegerFromDevice("?PHLDC", out laserState) && (laserState != 0))
                     newState |= InternalState.CavityPeakHold;
@@ -320,6 +327,15 @@ namespace ZENLELIO.MTB.MicControl
             {
                 OnBeamOnOffSettled(InternalChangerID_PowerOnOff, state);
                 OnInternalChangerPositionSettled(InternalChangerID_Shutter, state);
+            }
+
+            // The beam state depends on the shutter, which the internal state does not hold.
+            if (shutterChanged || shutterSettled)
+            {
+                InternalState internalState;
+                lock (m_LockProperties)
+                    internalState = m_State;
+                OnStateChanged(internalState);
             }
         }
 
@@ -906,8 +922,8 @@ namespace ZENLELIO.MTB.MicControl
                     return;
             } // of lock
 
-            // No further action required because we must send a writing command
-            // to the device until we reach the desired value (GetValue vs. SendCommand)
+            // The request is sent; the property asks again while the device does not hold it.
+            WritePumpPeakHoldToHardware();
         }
 
         protected override void UpdatePower()

@@ -212,21 +212,22 @@ namespace ZENLELIO.MTB.MicControl
         return false;
       }
 
-      if (IsOffline)
-      {
-        return true;
-      }
-
-      // If InitFromHardware did not read the limits, a 0..2000 nm range is used so that clipping
-      // in WriteWavelengthForBeam still has bounds.
+      // If InitFromHardware did not read the limits (or the laser is offline), a 0..2000 nm range
+      // is used so that clipping in WriteWavelengthForBeam still has bounds.
       lock (m_LockWavelengthAndGdd)
       {
         if (!m_Wavelength.HasValidRange)
         {
-          log.ErrorFormat("{0}: Hardware limits were not determined.", ID);
+          if (!IsOffline)
+            log.ErrorFormat("{0}: Hardware limits were not determined.", ID);
           m_Wavelength.Min = 0;
           m_Wavelength.Max = 2000;
         }
+      }
+
+      if (IsOffline)
+      {
+        return true;
       }
 
       m_EventDoJob = new AutoResetEvent(false);

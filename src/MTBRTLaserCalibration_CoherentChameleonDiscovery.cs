@@ -1,9 +1,4 @@
 using ZENLELIO.MTB.Api;
-using ZENLELIO.MTB.RTKernel.Simulation;
-using ZENLELIO.MTB.Kernel;
-using ZENLELIO.MTB.Api.Hardware.Module;
-using ZENLELIO.MTB.Api.Hardware;
-using ZENLELIO.MTB.Api.Hardware.Laser;
 
 namespace ZENLELIO.MTB.MicControl
 {

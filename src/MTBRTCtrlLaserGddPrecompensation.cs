@@ -1,0 +1,132 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    using System;
+    using System.Collections.Generic;
+    using ZENLELIO.MTB.Api;
+
+    /// <summary>
+    /// Base of the GDD precompensation of a laser beam: a position (in fs²) within a range that
+    /// the laser reports, its target and settling, and the calibrated position table of the laser.
+    /// </summary>
+    public abstract class MTBRTCtrlLaserGddPrecompensation : MTBCtrlComponent, IMTBRTLaserGddPrecompensation
+    {
+        private static readonly string[] s_Units = { "fs²" };
+
+        /// <summary>
+        /// The send mode each command allows (command name, e.g. "SETPOSITION", to mode).
+        /// </summary>
+        protected IDictionary<string, MTBCmdSetModes> m_AvailableCmdSetModes = new Dictionary<string, MTBCmdSetModes>();
+
+        protected int m_TargetPosition;
+
+        protected MTBRTCtrlLaserGddPrecompensation(MTBCtrlDevice device)
+            : base(device)
+        {
+        }
+
+        public event MTBRTPositionChangedHandler PositionChangedEvent;
+
+        public event MTBRTPositionChangedHandler PositionSettledEvent;
+
+        public event MTBRTPositionChangedHandler TargetPositionChangedEvent;
+
+        public event MTBRTRangeChangedHandler RangeChangedEvent;
+
+        public int MinPositionADValue { get; set; }
+
+        public int MaxPositionADValue { get; set; }
+
+        public int MinPosition
+        {
+            get { return MinPositionADValue; }
+        }
+
+        public int MaxPosition
+        {
+            get { return MaxPositionADValue; }
+        }
+
+        public int TargetPosition
+        {
+            get { return m_TargetPosition; }
+        }
+
+        public abstract int ReadPosition();
+
+        public abstract bool StoreCurrentPosition();
+
+        public abstract bool ResetPositionTableToDefault();
+
+        public int GetPosition()
+        {
+            return ReadPosition();
+        }
+
+        public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
+        {
+            return SetPositionCmd(position, mode, timeout);
+        }
+
+        /// <summary>
+        /// The unit of the given index; null past the last.
+        /// </summary>
+        public string GetPositionUnit(int index)
+        {
+            return index >= 0 && index < s_Units.Length ? s_Units[index] : null;
+        }
+
+        public double GetPosition(string unit)
+        {
+            if (Array.IndexOf(s_Units, unit) < 0)
+            {
+                throw new ArgumentException("Unknown unit \"" + unit + "\"", "unit");
+            }
+            return ReadPosition();
+        }
+
+        /// <summary>
+        /// Refuses a send mode that the position command does not allow; the subclass hands the
+        /// position to the laser.
+        /// </summary>
+        public virtual bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
+        {
+            MTBCmdSetModes allowed;
+            return !m_AvailableCmdSetModes.TryGetValue("SETPOSITION", out allowed) || mode == allowed;
+        }
+
+        public virtual void OnTargetPositionChanged(int targetPosition)
+        {
+            Raise(TargetPositionChangedEvent, targetPosition);
+        }
+
+        internal void UpdatePosition(int position)
+        {
+            Raise(PositionChangedEvent, position);
+        }
+
+        internal void UpdateSettled(int position)
+        {
+            Raise(PositionSettledEvent, position);
+        }
+
+        /// <summary>
+        /// Tells the clients the range, whether it changed or not.
+        /// </summary>
+        protected void OnRangeChangedForced(int minPosition, int maxPosition)
+        {
+            MTBRTRangeChangedHandler handler = RangeChangedEvent;
+            if (handler != null)
+            {
+                handler(this, minPosition, maxPosition);
+            }
+        }
+
+        private void Raise(MTBRTPositionChangedHandler handler, int position)
+        {
+            if (handler != null)
+            {
+                handler(this, position);
+            }
+        }
+    }
+}
