@@ -4,6 +4,7 @@ namespace ZENLELIO.MTB.Tests
     using Xunit;
     using ZENLELIO.MTB.Api;
     using ZENLELIO.MTB.MicControl;
+    using ZENLELIO.MTB.MicControlKernelCan29;
     using ZENLELIO.MTB.MTBRT.Kernel;
 
     public class ArgonHeNeTests
@@ -18,6 +19,108 @@ namespace ZENLELIO.MTB.Tests
             "    <PowerSwitch>{0}</PowerSwitch>" +
             "  </Component>" +
             "</Device>";
+
+        private const string Argon =
+            "<Device Class='MTBRTCtrlDeviceLaserModuleRGB' ID='LaserModuleRGB'>" +
+            "  <Device Class='MTBCtrlCan29Device' ID='DeviceArgonRemote'>" +
+            "    <Component Class='MTBRTCtrlCan29StandAloneDAC' ID='ArgonPower'><MaxPosition>1000</MaxPosition>" +
+            "      <Scale Unit='mW' MinScaledValue='0' MaxScaledValue='100' MinADValue='0' MaxADValue='1000'/></Component>" +
+            "    <Component Class='MTBRTCtrlCan29StandAloneDAC' ID='ArgonCurrent'><MaxPosition>500</MaxPosition>" +
+            "      <Scale Unit='mA' MinScaledValue='0' MaxScaledValue='10000' MinADValue='0' MaxADValue='1000'/></Component>" +
+            "    <Component Class='MTBRTCtrlCan29StandAloneDAC' ID='ArgonNominal'><MaxPosition>1000</MaxPosition>" +
+            "      <Scale Unit='mW' MinScaledValue='0' MaxScaledValue='100' MinADValue='0' MaxADValue='1000'/></Component>" +
+            "    <Component Class='MTBRTCtrlArgonLaserStateRelais' ID='ArgonState'/>" +
+            "    <Component Class='MTBRTCtrlArgonFilter' ID='ArgonFilter'><MaxPosition>4</MaxPosition></Component>" +
+            "  </Device>" +
+            "  <Component Class='MTBRTCtrlLaserArgon' ID='Argon'><OnOffSwitch>ArgonSwitch</OnOffSwitch>" +
+            "    <PowerDacID>ArgonPower</PowerDacID><AmperageDacID>ArgonCurrent</AmperageDacID>" +
+            "    <NominalLaserPowerDAC>ArgonNominal</NominalLaserPowerDAC></Component>" +
+            "  <Component Class='MTBRTCtrlLaserModuleRGB' ID='LaserModule'><OnOffSwitches>" +
+            "    <OnOffSwitch Class='MTBRTCtrlLaserArgonRemoteOnOffSwitch' ID='ArgonSwitch'><CanMtbId>ArgonState</CanMtbId></OnOffSwitch>" +
+            "  </OnOffSwitches><AOTF Class='MTBRTCtrlAOTF' ID='AOTF'/></Component>" +
+            "</Device>";
+
+        private static Can29Node ArgonNode
+        {
+            get { return Can29Node.Get("LaserModuleRGB.DeviceArgonRemote"); }
+        }
+
+        [Fact]
+        public void ArgonSetsAndReadsPowerAndTubeCurrentThroughItsDacs()
+        {
+            ArgonNode.SetPosition("ArgonNominal", 300);
+            using (MTBCtrlRoot root = TestSystem.Start(Argon))
+            {
+                var argon = (IMTBRTLaserArgon)root.GetComponentFullConfig("Argon");
+                Assert.True(argon.SetPowerMilliWatts(20));
+                Assert.Equal(200, ArgonNode.GetPosition("ArgonPower"));
+                Assert.Equal(20, argon.GetPowerMilliWatts());
+                Assert.False(argon.SetPowerMilliWatts(20));
+                Assert.False(argon.SetPowerMilliWatts(120));
+                Assert.Equal(20, argon.GetPowerMilliWatts());
+
+                Assert.True(argon.SetTubeCurrentMilliAmpere(4000));
+                Assert.Equal(400, ArgonNode.GetPosition("ArgonCurrent"));
+                Assert.Equal(4000, argon.GetTubeCurrentMilliAmpere());
+
+                Assert.Equal(100, argon.MaxPowerMilliWatts);
+                Assert.Equal(5000, argon.MaxCurrentMilliAmpere);
+                Assert.Equal(30, argon.NominalPowerMilliWatts);
+            }
+        }
+
+        [Fact]
+        public void ArgonRemoteSwitchGoesOffStandbyAndOn()
+        {
+            ArgonNode.SetPosition("ArgonState", 1);
+            ArgonNode.SetPosition("ArgonNominal", 300);
+            ArgonNode.SetPosition("ArgonPower", 100);
+            MTBRTCtrlLaserArgon argon;
+            using (MTBCtrlRoot root = TestSystem.Start(Argon))
+            {
+                // Booting leaves the laser in standby.
+                Assert.Equal(1, ArgonNode.GetPosition("ArgonState"));
+                argon = (MTBRTCtrlLaserArgon)root.GetComponentFullConfig("Argon");
+                var module = (MTBRTCtrlLaserModuleLSM880)root.GetComponentFullConfig("LaserModule");
+
+                Assert.True(module.SetLaserOnOff(argon, null, MTBOnOff.On, MTBCmdSetModes.Default, -1));
+                Assert.Equal(2, ArgonNode.GetPosition("ArgonState"));
+                Assert.Equal(MTBOnOff.On, argon.GetOnOff());
+                Assert.Equal(30, argon.GetPowerMilliWatts());
+
+                Assert.True(module.SetLaserOnOff(argon, null, MTBOnOff.Off, MTBCmdSetModes.Default, -1));
+                Assert.Equal(0, ArgonNode.GetPosition("ArgonState"));
+                Assert.Equal(MTBOnOff.Off, argon.GetOnOff());
+                var remote = (MTBRTCtrlLaserArgonRemoteOnOffSwitch)argon.OnOffSwitch;
+                remote.ShutDown();
+                Assert.Equal(0, ArgonNode.GetPosition("ArgonState"));
+                remote.SetOnOff(MTBOnOff.On);
+            }
+            // Shutting the module down drops the laser from on to standby.
+            Assert.Equal(1, ArgonNode.GetPosition("ArgonState"));
+        }
+
+        [Fact]
+        public void ArgonFilterAndStateRelaisMoveAndReportTheirPositions()
+        {
+            using (MTBCtrlRoot root = TestSystem.Start(Argon))
+            {
+                var filter = (MTBCtrlChanger)root.GetComponentFullConfig("ArgonFilter");
+                Assert.True(filter.SetPosition(3, MTBCmdSetModes.Default));
+                Assert.Equal(3, ArgonNode.GetPosition("ArgonFilter"));
+                Assert.Equal(3, filter.GetPosition());
+
+                var relais = (MTBCtrlChanger)root.GetComponentFullConfig("ArgonState");
+                Assert.True(relais.SetPosition(1, MTBCmdSetModes.Default));
+                Assert.Equal(0, ArgonNode.GetPosition("ArgonState"));
+                ArgonNode.SetPosition("ArgonState", 2);
+                Assert.Equal(3, relais.GetPosition());
+                Assert.Throws<ArgumentOutOfRangeException>(() => relais.SetPosition(4, MTBCmdSetModes.Default));
+                ArgonNode.SetPosition("ArgonState", 3);
+                Assert.Throws<ArgumentOutOfRangeException>(() => relais.GetPosition());
+                ArgonNode.SetPosition("ArgonState", 0);
+            }
+        }
 
         [Fact]
         public void HeNeSetsOperationModeAndPowerSwitchThroughItsRtSwitches()
