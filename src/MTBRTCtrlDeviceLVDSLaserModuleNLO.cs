@@ -2,7 +2,6 @@ namespace ZENLELIO.MTB.MicControl
 {
     using System.Reflection;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
     using ZENLELIO.MTB.MicControlKernel;
     using ZENLELIO.MTB.MicControlKernelCan29;
 

@@ -1,7 +1,6 @@
 namespace ZENLELIO.MTB.MicControl
 {
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
     using ZENLELIO.MTB.MicControlKernel;
     using ZENLELIO.MTB.MicControlKernelMDS;
 

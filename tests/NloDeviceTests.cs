@@ -114,5 +114,25 @@ namespace ZENLELIO.MTB.Tests
                 Assert.False(Device(root).ConfigurationHasChanged);
             }
         }
+
+        [Fact]
+        public void LaserModuleContainerTakesTheLaserDeviceAndTheLaserInterface()
+        {
+            string system = "<Device Class='MTBRTCtrlDeviceLaserModuleNLO' ID='LaserModuleNLO'>" +
+                            "<Device Class='MTBCtrlCan29Device' ID='Can'/>" +
+                            "<Device Class='MTBRTCtrlDeviceLVDSLaserModuleNLO' ID='LaserInterface'/>" +
+                            Laser(string.Empty, string.Empty) + "</Device>";
+            using (MTBCtrlRoot root = TestSystem.Load(system))
+            {
+                Assert.True(root.Initialize());
+                MTBCtrlDevice module = (MTBCtrlDevice)root.GetDeviceFullConfig("LaserModuleNLO");
+                Assert.False(module.ConfigurationHasChanged);
+                Assert.Equal("LaserInterfaceNLO", ((MTBCtrlDevice)root.GetDeviceFullConfig("LaserModuleNLO.LaserInterface")).GetApplicationName());
+                MTBRTCtrlDeviceLaserNLO laser = (MTBRTCtrlDeviceLaserNLO)root.GetDeviceFullConfig("LaserModuleNLO.LaserNLO");
+                Assert.True(laser.IsConnected);
+                Assert.True(laser.Send("VW=900"));
+                Assert.Equal("900", StringDeviceStandIn.Get("LaserModuleNLO.LaserNLO")["VW"]);
+            }
+        }
     }
 }
