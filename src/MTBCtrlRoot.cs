@@ -92,7 +92,8 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>
         /// Runs Init, InitFromHardware and FinishInitialization on every device and component, each
-        /// step on all of them before the next. True when every step succeeded everywhere.
+        /// step on all of them before the next; a component that Init took out of its device's live
+        /// list is not started further. True when every step succeeded everywhere.
         /// </summary>
         public bool Initialize()
         {
@@ -101,7 +102,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 ident.Init();
             }
-            foreach (MTBCtrlIdent ident in AllObjects())
+            foreach (MTBCtrlIdent ident in AllObjects().Where(IsLive))
             {
                 if (!ident.InitFromHardware())
                 {
@@ -109,7 +110,7 @@ namespace ZENLELIO.MTB.MicControl
                     ok = false;
                 }
             }
-            foreach (MTBCtrlIdent ident in AllObjects())
+            foreach (MTBCtrlIdent ident in AllObjects().Where(IsLive))
             {
                 if (!ident.FinishInitialization())
                 {
@@ -181,6 +182,12 @@ namespace ZENLELIO.MTB.MicControl
                 }
             }
             return null;
+        }
+
+        private static bool IsLive(MTBCtrlIdent ident)
+        {
+            MTBCtrlComponent component = ident as MTBCtrlComponent;
+            return component == null || component.Device.GetComponent(component.ID) == component;
         }
 
         private IEnumerable<MTBCtrlIdent> AllObjects()

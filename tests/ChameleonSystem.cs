@@ -43,8 +43,13 @@ namespace ZENLELIO.MTB.Tests
             {
                 prepare(Controller);
             }
-            Root.Initialize();
+            Started = Root.Initialize();
         }
+
+        /// <summary>
+        /// True when every device and component started.
+        /// </summary>
+        public bool Started { get; private set; }
 
         public MTBCtrlRoot Root { get; private set; }
 

@@ -17,6 +17,7 @@ namespace ZENLELIO.MTB.Tests
         {
             using (ChameleonSystem system = new ChameleonSystem())
             {
+                Assert.True(system.Started);
                 Assert.Equal(new[] { "ECHO=0", "PROMPT=0", "?SV", "?SN", "?TMIN", "?TMAX", "?VW", "?GDDMIN", "?GDDMAX", "?HH" },
                              system.Controller.Commands.Take(10));
                 IMTBRTLaserWavelengthTuner tuner = system.Get<IMTBRTLaserWavelengthTuner>("Tuner");
@@ -30,6 +31,7 @@ namespace ZENLELIO.MTB.Tests
 
             using (ChameleonSystem system = new ChameleonSystem(string.Empty))
             {
+                Assert.True(system.Started);
                 Assert.DoesNotContain("?GDDMIN", system.Controller.Commands);
                 Assert.Null(system.Laser.Device.GetComponent("Gdd"));
             }

@@ -28,6 +28,7 @@ namespace ZENLELIO.MTB.Tests
 
             using (ChameleonSystem system = new ChameleonSystem(deviceElements: "<OfflineMode>true</OfflineMode>"))
             {
+                Assert.True(system.Started);
                 MTBCtrlDevice device = system.Laser.Device;
                 Assert.NotNull(device.GetComponent("Tuner"));
                 foreach (string removed in new[] { "BeamOnOff", "Gdd", "OutputPower", "Optimization", "LaserPower", "LaserShutter", "Warmup" })
