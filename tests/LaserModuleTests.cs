@@ -258,5 +258,26 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(0.0, AotfStandIn.Get("LaserModuleRGB.MDS.1").Frequency);
             }
         }
+
+        [Fact]
+        public void NloModuleStartsWithTheNloLaserOfItsLaserDevice()
+        {
+            string module = "<Device Class='MTBRTCtrlDeviceLaserModuleNLO' ID='LaserModuleNLO'><Device Class='MTBCtrlCan29Device' ID='Can29'/>" +
+                            ChameleonSystem.Configuration("<OnOffSwitch>SwitchNLO</OnOffSwitch>") +
+                            "<Component Class='MTBRTCtrlLaserLine' ID='LineNLO'><BeamID>Beam</BeamID>" + Percent + "</Component>" +
+                            "<Component Class='MTBRTCtrlLaserModuleNLO' ID='LaserModule'>" +
+                            "  <OnOffSwitches><OnOffSwitch Class='MTBRTCtrlOnOffSwitch' ID='SwitchNLO'/></OnOffSwitches>" +
+                            "  <AOTF Class='MTBRTCtrlAOTFLsmMds' ID='AOM'>" + Channel(1) +
+                            "    <LaserLine BeamID='Beam' Channel='1' MinFrequency='0' MaxFrequency='0'/></AOTF></Component></Device>";
+            using (MTBCtrlRoot root = TestSystem.Start(module))
+            {
+                var line = Get<MTBRTCtrlLaserLine>(root, "LineNLO");
+                var laser = Get<MTBRTCtrlLaserNLO>(root, "Chameleon");
+                Assert.Same(laser, line.Laser);
+                Assert.Equal("Ch1", line.AOTFLaserLine.AOTFChannel.ID);
+                Assert.Equal(800.0, line.AOTFLaserLine.Wavelength);
+                Assert.Equal("SwitchNLO", laser.OnOffSwitch.UniqueName);
+            }
+        }
     }
 }
