@@ -62,14 +62,15 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The AD value of a position given in the unit of one of the scales.
+        /// The AD value of a position given in the unit of one of the scales; a unit without a
+        /// scale gives the position as it is.
         /// </summary>
         public int GetPositionADValue(double position, string unit, MTBCmdSetModes mode)
         {
             MTBScale scale;
             if (!m_PositionScales.TryGetValue(unit, out scale))
             {
-                throw new MTBException(MTBResource.Instance.GetResString("errUnknownUnit"), MTBExceptionCode.MTBERR_FAIL, null, unit);
+                return (int)Math.Round(position);
             }
             return (int)Math.Round(scale.MinADValue + (position - scale.MinScaledValue) * (scale.MaxADValue - scale.MinADValue) /
                                    (scale.MaxScaledValue - scale.MinScaledValue));

@@ -20,8 +20,9 @@ namespace ZENLELIO.MTB.MicControl
     /// &lt;OnOffSwitches&gt;&lt;OnOffSwitch Class="..." ID="..."/&gt;...&lt;/OnOffSwitches&gt;
     /// &lt;AOTF Class="..." ID="..."&gt;...&lt;/AOTF&gt;...
     /// Settings are queued and applied one after another by an executer thread: each is merged
-    /// into the current setting, executed, and the module counts as settled when the derived
-    /// class says so. Every call checks access and locks first.
+    /// into the current setting and executed; the module stays busy and its SettledEvent reset
+    /// until the derived class says a setting has settled. Every call checks access and locks
+    /// first.
     /// </summary>
     public abstract class MTBRTCtrlLaserModule : MTBCtrlComponent
     {
@@ -134,6 +135,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public override void Init()
         {
+            base.Init();
             List<IMTBComponent> components = Components(m_Device).ToList();
             MTBCtrlRoot root = m_Device.Root;
             m_Lasers = components.Concat(Enumerable.Range(0, root.GetDeviceCount()).Select(i => (MTBCtrlDevice)root.GetDevice(i))
@@ -256,6 +258,7 @@ namespace ZENLELIO.MTB.MicControl
                     return false;
                 }
                 m_Device.UpdateComponentIsBusy(ID, BusyState.ToBeBusy);
+                m_SettledEvent.Reset();
                 m_Queue.Enqueue(queued);
                 Monitor.PulseAll(m_Queue);
             }
@@ -330,20 +333,24 @@ namespace ZENLELIO.MTB.MicControl
                     }
                 }
                 m_Device.UpdateComponentIsBusy(ID, settled ? BusyState.SettlingStopped : BusyState.Busy);
+                if (settled)
+                {
+                    m_SettledEvent.Set();
+                }
                 queued.Done.Set();
             }
         }
 
         /// <summary>
-        /// The state after start-up: lines off at intensity 0, no laser to switch, the shutters as
-        /// they are, each AOTF on at full intensity with the settings of the lines on its channels.
+        /// The state after start-up: the lines that have an AOTF channel off at intensity 0, no
+        /// laser to switch, the shutters as they are, each AOTF on at full intensity with the settings of the lines on its channels.
         /// </summary>
         private MTBRTLaserModuleSetting CreateCurrentSetting()
         {
             MTBRTLaserModuleSetting setting = new MTBRTLaserModuleSetting();
-            foreach (string lineID in m_CtrlLaserLines.Keys)
+            foreach (MTBRTCtrlLaserLine line in m_CtrlLaserLines.Values.Where(l => l.IsActive))
             {
-                setting.LineSettings.Add(lineID, new MTBRTLaserLineSetting());
+                setting.LineSettings.Add(line.ID, new MTBRTLaserLineSetting());
             }
             foreach (MTBRTCtrlLaser laser in m_Lasers.Cast<MTBRTCtrlLaser>())
             {
@@ -364,7 +371,7 @@ namespace ZENLELIO.MTB.MicControl
                 MTBRTAOTFSetting aotfSetting = new MTBRTAOTFSetting { OnOff = MTBOnOff.On, Intensity = 100 };
                 foreach (MTBRTCtrlAOTFChannel channel in aotf.Channels.Values)
                 {
-                    string lineID = m_CtrlLaserLines.Where(l => l.Value.AOTFLaserLine != null && l.Value.AOTFLaserLine.AOTFChannel == channel)
+                    string lineID = m_CtrlLaserLines.Where(l => l.Value.IsActive && l.Value.AOTFLaserLine.AOTFChannel == channel)
                                                     .Select(l => l.Key).FirstOrDefault();
                     aotfSetting.ChannelSettings.Add(lineID != null ? setting.LineSettings[lineID] : new MTBRTLaserLineSetting());
                 }

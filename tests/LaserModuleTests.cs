@@ -127,6 +127,7 @@ namespace ZENLELIO.MTB.Tests
                 // All lines off: executed, but not settled.
                 Assert.True(module.SetSetting(module.GetCurrentSetting(), null, MTBCmdSetModes.Default, 2000));
                 Assert.True(module.IsBusy);
+                Assert.False(module.SettledEvent.WaitOne(0));
 
                 // A line switched on switches its laser on.
                 IMTBRTLaserModuleSetting setting = module.GetCurrentSetting();
@@ -138,6 +139,7 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(MTBOnOff.Off, Aotf("Ch1").OnOff);
                 Assert.Equal(2, RelaisPosition());
                 Assert.False(module.IsBusy);
+                Assert.True(module.SettledEvent.WaitOne(0));
                 MTBOnOff onOff;
                 Assert.True(module.GetCurrentSetting().GetLineOnOff("Line488", out onOff));
                 Assert.Equal(MTBOnOff.On, onOff);
@@ -197,6 +199,11 @@ namespace ZENLELIO.MTB.Tests
                 var module = Get<MTBRTCtrlLaserModuleRGB>(root, "LaserModule");
                 Assert.Equal(MTBExceptionCode.NotActive, Assert.Throws<MTBException>(() => module.SetLineOnOff(
                     Get<MTBRTCtrlLaserLine>(root, "Line633"), null, MTBOnOff.On, MTBCmdSetModes.Default, 0)).Code);
+                // Settings leave it out.
+                IMTBRTLaserModuleSetting setting = module.GetCurrentSetting();
+                Assert.False(setting.SetLineOnOff("Line633", MTBOnOff.On));
+                Assert.True(setting.SetLineOnOff("Line488", MTBOnOff.On));
+                Assert.True(module.SetSetting(setting, null, MTBCmdSetModes.Default, 2000));
             }
             using (MTBCtrlRoot root = TestSystem.Start(Rgb(can29: string.Empty)))
             {
