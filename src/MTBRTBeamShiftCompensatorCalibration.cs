@@ -3,7 +3,6 @@ namespace ZENLELIO.MTB.MicControl
     using log4net;
     using System;
     using ZENLELIO.MTB.Api;
-    using ZENLELIO.MTB.MicControlBase;
 
     /// <summary>
     ///  implements the Beamshift Compensator Calibration

@@ -7,7 +7,6 @@ namespace ZENLELIO.MTB.MicControl
     using System.Xml;
     using ZENLELIO.MTB.Api;
     using ZENLELIO.MTB.MicControl.Calibration;
-    using ZENLELIO.MTB.MicControlBase;
     using ZENLELIO.MTB.MicControlKernel;
     using ZENLELIO.MTB.MicControlKernelCan29;
     using ZENLELIO.MTB.MicControlKernelMDS;

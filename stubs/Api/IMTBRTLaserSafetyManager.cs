@@ -17,5 +17,14 @@ namespace ZENLELIO.MTB.Api
     /// </summary>
     public enum MTBRTLaserSafetyMode
     {
+        /// <summary>
+        /// The specimen is observed through the eyepieces.
+        /// </summary>
+        Visual,
+
+        /// <summary>
+        /// The lasers scan the specimen.
+        /// </summary>
+        Scanning,
     }
 }
