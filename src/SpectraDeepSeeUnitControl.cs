@@ -77,14 +77,12 @@ namespace ZENLELIO.MTB.MicControl
                 int index = slMinAnswer.IndexOf(' ');
                 if (index > 0)
                 {
-                    // index - 1 also drops the character just before the space, unlike
-                    // ReadPosition, which keeps it.
-                    slMinAnswer = slMinAnswer.Substring(0, index - 1);
+                    slMinAnswer = slMinAnswer.Substring(0, index);
                 }
                 index = slMaxAnswer.IndexOf(' ');
                 if (index > 0)
                 {
-                    slMaxAnswer = slMaxAnswer.Substring(0, index - 1);
+                    slMaxAnswer = slMaxAnswer.Substring(0, index);
                 }
                 double slMin = 0.0, slMax = 0.0;
                 if (double.TryParse(slMinAnswer, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out slMin)

@@ -1,6 +1,4 @@
 using System;
-using ZENLELIO.MTB.Utils;
-using MTBServices.Tasking;
 using System.Windows.Forms;
 using System.Globalization;
 
