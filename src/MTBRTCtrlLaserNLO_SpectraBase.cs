@@ -665,7 +665,10 @@ namespace ZENLELIO.MTB.MicControl
             {
 	            m_Wavelength.Start();
 	            // stop polling until read from hardware
-	            m_GDDUnit.InvalidateRange();
+	            if (HasGDD)
+	            {
+	                m_GDDUnit.InvalidateRange();
+	            }
             }
             return true;
         }
@@ -1146,7 +1149,7 @@ namespace ZENLELIO.MTB.MicControl
 			get
 			{
 				// Faster polling while moving, so settle events arrive within about 200 ms.
-				if ( m_Wavelength.IsMoving || m_GDDUnit.IsMoving)
+				if ( m_Wavelength.IsMoving || (HasGDD && m_GDDUnit.IsMoving))
 				{
 					return 200;
 				}
@@ -1237,7 +1240,7 @@ namespace ZENLELIO.MTB.MicControl
 			{
 	            // Wavelength tuning waits while the GDD optics move; CanSetGddPosition applies the
 	            // same rule the other way.
-	            if (m_GDDUnit.IsMoving)
+	            if (HasGDD && m_GDDUnit.IsMoving)
 	            {
 	                return false;
 	            }

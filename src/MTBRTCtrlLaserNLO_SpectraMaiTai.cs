@@ -326,16 +326,17 @@ namespace ZENLELIO.MTB.MicControl
                 newState = m_State;
             }
 
-            // Listeners are notified only on a real change, so steady polling produces no events.
             if (oldState != newState)
             {
                 if (log.IsDebugEnabled == true)
                 {
                     log.DebugFormat("{0}: Internal status: 0x{1:X4}.", ID, (uint)newState);
                 }
-
-                OnStateChanged(newState);
             }
+
+            // Also without a change here: the beam state follows the shutter and dither, which
+            // settle between passes. Listeners are notified only on a real change of the states.
+            OnStateChanged(newState);
         }
 
         /// <summary>

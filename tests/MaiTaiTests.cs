@@ -55,5 +55,165 @@ namespace ZENLELIO.MTB.Tests
                              system.Controller.Commands.Where(steps.Contains));
             }
         }
+    
+        [Fact]
+        public void ShutterOpensOncePulsingAndClosesThroughChangerAndBeam()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(false, 800); c.PulseTime = 1000; }))
+            {
+                IMTBRTLaserBeamOnOff beamOnOff = system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff");
+                Assert.True(beamOnOff.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("MODE PPOW"));
+                Thread.Sleep(300);
+                Assert.DoesNotContain("SHUT 1", system.Controller.Commands);
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                Assert.Equal("1", system.Controller["SHUT"]);
+                Assert.Equal(2, beamOnOff.GetPosition());
+
+                IMTBRTLaserTunableBeamShutter shutter = system.Get<IMTBRTLaserTunableBeamShutter>("LaserShutter");
+                Assert.True(shutter.SetPosition(1, MTBCmdSetModes.Default, 0));
+                Assert.Equal("0", system.Controller["SHUT"]);
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Off));
+                Assert.Equal(1, beamOnOff.GetPosition());
+
+                Assert.True(shutter.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["SHUT"] == "1"));
+                Assert.True(beamOnOff.SetPosition(1, MTBCmdSetModes.Default, 0));
+                Assert.Equal("0", system.Controller["SHUT"]);
+                Thread.Sleep(300);
+                Assert.DoesNotContain("OFF", system.Controller.Commands);
+            }
+        }
+
+        [Fact]
+        public void TuningShowsUntilTheControllerReportsTheWavelengthThenTheGddFollows()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.TuningTime = 1500; }))
+            {
+                Assert.True(system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff").SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+
+                IMTBRTLaserWavelengthTuner tuner = system.Get<IMTBRTLaserWavelengthTuner>("Tuner");
+                List<int> settled = new List<int>();
+                tuner.PositionSettledEvent += (c, position) => settled.Add(position);
+                Assert.True(tuner.SetPosition(1000, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Tuning));
+                Assert.True(system.Received("WAV 1000"));
+                Assert.Empty(settled);
+                Assert.True(ChameleonSystem.WaitFor(() => settled.Contains(1000)));
+                Assert.Equal(1000, tuner.GetPosition());
+                // The curve gives 55 at 900 nm and 70 at 1040 nm.
+                Assert.True(system.Received("CONT:MTRMOV 65.71"));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+            }
+        }
+
+        [Fact]
+        public void GddMovesAndARefusedTargetIsRetriedOnceWithinTheNewRange()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.SwitchOn(true, 800)))
+            {
+                IMTBRTLaserGddPrecompensation gdd = system.Get<IMTBRTLaserGddPrecompensation>("Gdd");
+                Assert.True(gdd.SetPosition(6000, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("CONT:MTRMOV 60.00"));
+                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 6000));
+
+                system.Controller.GddMax = 50.0;
+                Assert.True(gdd.SetPosition(7000, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("CONT:MTRMOV 50.00", 6000));
+                IList<string> commands = system.Controller.Commands;
+                Assert.Equal(new[] { "CONT:MTRMOV 70.00", "CONT:SLMIN?", "CONT:SLMAX?", "CONT:MTRMOV 50.00" },
+                             commands.Skip(commands.IndexOf("CONT:MTRMOV 70.00")).Where(c => !c.StartsWith("CONT:DSMPOS")).Where(c => c.StartsWith("CONT:")).Take(4));
+                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 5000));
+            }
+        }
+
+        [Fact]
+        public void ReadsOutputPowerPumpPowerAndWarmUp()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.OutputPower = 1.234; c.PumpPower = 12.5; }))
+            {
+                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserOutputPower>("OutputPower").GetPosition() == 1234));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserPumpPower>("PumpPower").GetPosition() == 12500));
+                Assert.Equal(100, system.Get<IMTBRTLaserWarmupProgress>("Warmup").GetPosition());
+            }
+        }
+
+        [Fact]
+        public void PumpDitherSwitchesOnAndOff()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.SwitchOn(true, 800)))
+            {
+                IMTBRTLaserOptimization optimization = system.Get<IMTBRTLaserOptimization>("Optimization");
+                Assert.True(optimization.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("PDITHER 1"));
+                Assert.True(ChameleonSystem.WaitFor(() => optimization.GetPosition() == 2));
+                Assert.True(optimization.SetPosition(1, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("PDITHER 0"));
+                Assert.True(ChameleonSystem.WaitFor(() => optimization.GetPosition() == 1));
+                Assert.Equal("0", system.Controller["PDITHER"]);
+            }
+        }
+
+        [Fact]
+        public void KeyLockAndFaultShowInTheState()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.KeyLocked = true))
+            {
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.KeyLocked));
+                Assert.Equal(MTBRTLaserStates.KeyLocked, system.Laser.LaserState);
+            }
+
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.SwitchOn(true, 800)))
+            {
+                Assert.True(system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff").SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                system.Controller.Fault = 42;
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Error));
+                Assert.Equal(MTBRTLaserStates.Error, system.Laser.LaserState);
+                Assert.Contains("SYST:ERR?", system.Controller.Commands);
+                // The fault forces the shutter closed.
+                Assert.True(system.Received("SHUT 0"));
+            }
+        }
+
+        [Fact]
+        public void WithoutDeepSeePowersOnAndTunes()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(string.Empty, c => c.SwitchOn(false, 920)))
+            {
+                Assert.Null(system.Laser.Device.GetComponent("Gdd"));
+                Assert.True(system.Get<IMTBRTLaserPowerSwitch>("LaserPower").SetPosition(2, MTBCmdSetModes.Default, 0));
+                IMTBRTLaserFeature tuner = system.Get<IMTBRTLaserFeature>("Tuner");
+                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 8000));
+                Assert.True(system.Received("WAV 920"));
+                Assert.True(tuner.SetPosition(1000, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => tuner.GetPosition() == 1000));
+                Assert.DoesNotContain(system.Controller.Commands, c => c.StartsWith("CONT:"));
+            }
+        }
+
+        [Fact]
+        public void InSightMotorControlSendsItsMoveWithoutWaitingForAnAnswer()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.GddMax = 50.0))
+            {
+                SpectraCommunication communication = new SpectraCommunication((MTBCtrlDevice)system.Root.GetDeviceFullConfig("LaserNLO"));
+                SpectraDeepSeeUnitControl inSight = new SpectraDeepSeeUnitControl_InSight(communication, "InSight");
+                inSight.Min = 0;
+                inSight.Max = 9000;
+                inSight.RequestedValue = 7000;
+                // The soft-limit answer is not read, so the move counts as started.
+                Assert.True(inSight.WritePosition());
+                Assert.True(inSight.IsMoving);
+                Assert.Contains("CONT:MTRMOV 70.00", system.Controller.Commands);
+
+                SpectraDeepSeeUnitControl maiTai = new SpectraDeepSeeUnitControl_MaiTai(communication, "MaiTai");
+                maiTai.Min = 0;
+                maiTai.Max = 9000;
+                maiTai.RequestedValue = 7000;
+                Assert.Throws<System.ArgumentOutOfRangeException>(() => maiTai.WritePosition());
+            }
+        }
     }
 }
