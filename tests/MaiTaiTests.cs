@@ -31,11 +31,11 @@ namespace ZENLELIO.MTB.Tests
                                                         (MTBRTLaserStates.Off | MTBRTLaserStates.ValidatedHardwareVersionMismatch)));
             }
         }
-    
+
         [Fact]
         public void PowerOnWarmsUpTunesTo800SwitchesOnAndReturnsToTheWavelength()
         {
-            using (MaiTaiSystem system = new MaiTaiSystem())
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.WarmupTime = 1200))
             {
                 List<int> warmup = new List<int>();
                 system.Get<MTBRTCtrlLaserWarmupProgressNLO>("Warmup").PositionChangedEvent += (c, p) => warmup.Add(p);
@@ -55,7 +55,7 @@ namespace ZENLELIO.MTB.Tests
                              system.Controller.Commands.Where(steps.Contains));
             }
         }
-    
+
         [Fact]
         public void ShutterOpensOncePulsingAndClosesThroughChangerAndBeam()
         {
