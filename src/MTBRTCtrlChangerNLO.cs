@@ -43,8 +43,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return MinPosition + m_Elements.Count - 1; }
         }
 
-        public int TargetPosition { get; private set; }
-
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
         {
             base.InitFromXML(node, toCompare);
@@ -125,7 +123,7 @@ namespace ZENLELIO.MTB.MicControl
 
         internal void OnTargetPositionChanged(int position)
         {
-            TargetPosition = position;
+            m_TargetPosition = position;
             Raise(TargetPositionChangedEvent, position);
         }
 

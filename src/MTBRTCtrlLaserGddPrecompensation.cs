@@ -1,7 +1,6 @@
 namespace ZENLELIO.MTB.MicControl
 {
     using System;
-    using System.Collections.Generic;
     using ZENLELIO.MTB.Api;
 
     /// <summary>
@@ -11,13 +10,6 @@ namespace ZENLELIO.MTB.MicControl
     public abstract class MTBRTCtrlLaserGddPrecompensation : MTBCtrlComponent, IMTBRTLaserGddPrecompensation
     {
         private static readonly string[] s_Units = { "fs²" };
-
-        /// <summary>
-        /// The send mode each command allows (command name, e.g. "SETPOSITION", to mode).
-        /// </summary>
-        protected IDictionary<string, MTBCmdSetModes> m_AvailableCmdSetModes = new Dictionary<string, MTBCmdSetModes>();
-
-        protected int m_TargetPosition;
 
         protected MTBRTCtrlLaserGddPrecompensation(MTBCtrlDevice device)
             : base(device)
@@ -44,11 +36,6 @@ namespace ZENLELIO.MTB.MicControl
         public int MaxPosition
         {
             get { return MaxPositionADValue; }
-        }
-
-        public int TargetPosition
-        {
-            get { return m_TargetPosition; }
         }
 
         public abstract int ReadPosition();

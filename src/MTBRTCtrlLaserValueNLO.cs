@@ -34,8 +34,6 @@ namespace ZENLELIO.MTB.MicControl
 
         public event MTBRTPositionChangedHandler TargetPositionChangedEvent;
 
-        public int TargetPosition { get; private set; }
-
         /// <summary>
         /// Takes the controlling laser, which must be an NLO laser, and the beam ID it gave.
         /// </summary>
@@ -87,7 +85,7 @@ namespace ZENLELIO.MTB.MicControl
 
         internal void OnTargetPositionChanged(int position)
         {
-            TargetPosition = position;
+            m_TargetPosition = position;
             Raise(TargetPositionChangedEvent, position);
         }
 
