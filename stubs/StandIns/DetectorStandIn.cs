@@ -11,14 +11,11 @@ namespace ZENLELIO.MTB.StandIns
     {
         private static readonly Dictionary<string, DetectorStandIn> s_Detectors = new Dictionary<string, DetectorStandIn>();
 
-        private DetectorStandIn(string name)
+        private DetectorStandIn()
         {
-            Name = name;
             GainCorrection = 1.0;
             DigitalGain = 1.0;
         }
-
-        public string Name { get; private set; }
 
         public bool HVOverload { get; set; }
 
@@ -49,7 +46,7 @@ namespace ZENLELIO.MTB.StandIns
                 DetectorStandIn detector;
                 if (!s_Detectors.TryGetValue(name, out detector))
                 {
-                    detector = new DetectorStandIn(name);
+                    detector = new DetectorStandIn();
                     s_Detectors.Add(name, detector);
                 }
                 return detector;

@@ -15,13 +15,10 @@ namespace ZENLELIO.MTB.StandIns
 
         private static readonly Dictionary<string, ServoMotorStandIn> s_Motors = new Dictionary<string, ServoMotorStandIn>();
 
-        private ServoMotorStandIn(string name)
+        private ServoMotorStandIn()
         {
-            Name = name;
             Status = Motorized;
         }
-
-        public string Name { get; private set; }
 
         public int Position { get; set; }
 
@@ -45,7 +42,7 @@ namespace ZENLELIO.MTB.StandIns
                 ServoMotorStandIn motor;
                 if (!s_Motors.TryGetValue(name, out motor))
                 {
-                    motor = new ServoMotorStandIn(name);
+                    motor = new ServoMotorStandIn();
                     s_Motors.Add(name, motor);
                 }
                 return motor;
