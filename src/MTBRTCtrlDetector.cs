@@ -65,8 +65,6 @@ namespace ZENLELIO.MTB.MicControl
             }
         }
 
-        public double DigitalGain { get; private set; }
-
         private DetectorStandIn Electronics
         {
             get { return DetectorStandIn.Get(UniqueName); }
@@ -88,7 +86,6 @@ namespace ZENLELIO.MTB.MicControl
         {
             m_NullOffset = Electronics.NullOffset;
             m_GainCorrection = Electronics.GainCorrection;
-            DigitalGain = Electronics.DigitalGain;
             return base.InitFromHardware();
         }
 
@@ -102,7 +99,6 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public void SetDigitalGainFromGui(double gain)
         {
-            DigitalGain = gain;
             Electronics.DigitalGain = gain;
         }
 

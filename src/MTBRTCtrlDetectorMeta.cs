@@ -53,19 +53,9 @@ namespace ZENLELIO.MTB.MicControl
         {
         }
 
-        public MTBRTDetectorGroupType DetectorGroupType
-        {
-            get { return m_DetectorGroupType; }
-        }
-
         public bool HasHV
         {
             get { return m_HasHV; }
-        }
-
-        public bool HVOverload
-        {
-            get { return m_HVOverload; }
         }
 
         public double FcsVoltage
