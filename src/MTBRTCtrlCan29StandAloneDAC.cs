@@ -60,8 +60,7 @@ namespace ZENLELIO.MTB.MicControl
             double adValue = position;
             if (m_PositionScales.TryGetValue(unit, out scale) && scale.MaxScaledValue != scale.MinScaledValue)
             {
-                adValue = scale.MinADValue + (position - scale.MinScaledValue) * (scale.MaxADValue - scale.MinADValue) /
-                          (scale.MaxScaledValue - scale.MinScaledValue);
+                adValue = scale.GetADValue(position);
             }
             return SetPositionCmd((int)Math.Round(adValue), mode, -1);
         }

@@ -72,8 +72,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return (int)Math.Round(position);
             }
-            return (int)Math.Round(scale.MinADValue + (position - scale.MinScaledValue) * (scale.MaxADValue - scale.MinADValue) /
-                                   (scale.MaxScaledValue - scale.MinScaledValue));
+            return (int)Math.Round(scale.GetADValue(position));
         }
 
         /// <summary>

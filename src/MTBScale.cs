@@ -40,5 +40,13 @@ namespace ZENLELIO.MTB.MicControl
             }
             return MinScaledValue + (adValue - MinADValue) * (MaxScaledValue - MinScaledValue) / (MaxADValue - MinADValue);
         }
+
+        /// <summary>
+        /// The AD value of a scaled value; the scaled values at both ends must differ.
+        /// </summary>
+        public double GetADValue(double scaledValue)
+        {
+            return MinADValue + (scaledValue - MinScaledValue) * (MaxADValue - MinADValue) / (MaxScaledValue - MinScaledValue);
+        }
     }
 }
