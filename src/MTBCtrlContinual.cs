@@ -92,7 +92,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <summary>
         /// Takes the new target and tells the subscribers.
         /// </summary>
-        public virtual void OnTargetPositionChanged(int targetPosition)
+        protected void OnTargetPositionChanged(int targetPosition)
         {
             m_TargetPosition = targetPosition;
             MTBContinualTargetPositionChangedHandler handler = MTBTargetPositionChangedEvent;
