@@ -205,7 +205,11 @@ namespace ZENLELIO.MTB.MicControl
             }
         }
 
-        private static object Create(XmlElement node, object owner)
+        /// <summary>
+        /// Creates the object of the class a configuration node names, with the given constructor
+        /// arguments.
+        /// </summary>
+        internal static object Create(XmlElement node, params object[] args)
         {
             string className = node.GetAttribute("Class");
             Type type = FindType(className);
@@ -215,7 +219,7 @@ namespace ZENLELIO.MTB.MicControl
                                        MTBExceptionCode.Conf_Errorconfigfile, null, "unknown class \"" + className + "\"");
             }
             return Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-                                            null, new object[] { owner }, null);
+                                            null, args, null);
         }
 
         private static Type FindType(string className)

@@ -54,7 +54,7 @@ namespace ZENLELIO.MTB.MicControl
             m_AttenuatorID = node["Attenuator"] != null ? node["Attenuator"].InnerText : null;
             foreach (XmlElement channelNode in node.SelectNodes("Channel"))
             {
-                MTBRTCtrlAOTFChannel channel = MTBRTCtrlLaserModule.Create<MTBRTCtrlAOTFChannel>(channelNode, LaserModule);
+                MTBRTCtrlAOTFChannel channel = (MTBRTCtrlAOTFChannel)MTBCtrlRoot.Create(channelNode, LaserModule);
                 channel.InitFromXML(channelNode, null);
                 m_AOTFChannels.Add(m_AOTFChannels.Count, channel);
             }

@@ -95,35 +95,19 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_MainShutter != null; }
         }
 
-        /// <summary>
-        /// Creates the object of the class a configuration node names, with the given
-        /// constructor arguments.
-        /// </summary>
-        internal static T Create<T>(XmlElement node, params object[] args)
-        {
-            string className = node.GetAttribute("Class");
-            Type type = typeof(T).Assembly.GetTypes().FirstOrDefault(t => t.Name == className && typeof(T).IsAssignableFrom(t));
-            if (type == null)
-            {
-                throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"),
-                                       MTBExceptionCode.Conf_Errorconfigfile, null, "unknown class \"" + className + "\"");
-            }
-            return (T)Activator.CreateInstance(type, args);
-        }
-
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
         {
             base.InitFromXML(node, toCompare);
             m_MainShutterID = node["MainShutter"] != null ? node["MainShutter"].InnerText : null;
             foreach (XmlElement switchNode in node.SelectNodes("OnOffSwitches/OnOffSwitch"))
             {
-                MTBRTCtrlOnOffSwitch onOffSwitch = Create<MTBRTCtrlOnOffSwitch>(switchNode);
+                MTBRTCtrlOnOffSwitch onOffSwitch = (MTBRTCtrlOnOffSwitch)MTBCtrlRoot.Create(switchNode);
                 onOffSwitch.InitFromXML(switchNode, null);
                 m_LaserOnOffSwitches.Add(m_LaserOnOffSwitches.Count, onOffSwitch);
             }
             foreach (XmlElement aotfNode in node.SelectNodes("AOTF"))
             {
-                MTBRTCtrlAOTF aotf = Create<MTBRTCtrlAOTF>(aotfNode, this);
+                MTBRTCtrlAOTF aotf = (MTBRTCtrlAOTF)MTBCtrlRoot.Create(aotfNode, this);
                 aotf.InitFromXML(aotfNode, null);
                 m_CtrlAOTFs.Add(m_CtrlAOTFs.Count, aotf);
             }
