@@ -130,21 +130,10 @@ namespace ZENLELIO.MTB.MicControl
                 m_CtrlLaserLines.Add(line.ID, line);
             }
             m_MainShutter = components.OfType<MTBRTCtrlInternalShutter>().FirstOrDefault(s => s.ID == m_MainShutterID);
-            foreach (MTBRTCtrlOnOffSwitch onOffSwitch in m_LaserOnOffSwitches.Values)
-            {
-                onOffSwitch.Init();
-            }
             foreach (MTBRTCtrlAOTF aotf in m_CtrlAOTFs.Values)
             {
                 aotf.Init();
             }
-        }
-
-        public override bool InitFromHardware()
-        {
-            base.InitFromHardware();
-            ReadAndSetLinearisationFromHardware();
-            return true;
         }
 
         /// <summary>
