@@ -1,7 +1,5 @@
 namespace ZENLELIO.MTB.MicControl
 {
-    using System.Linq;
-
     /// <summary>
     /// A laser module of a laser scanning microscope, whose lasers are switched by CAN2.9 relais.
     /// </summary>
@@ -17,12 +15,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         protected MTBRTCtrlCan29StandAloneRelais GetCanOnOffSwitch(string canId)
         {
-            MTBCtrlRoot root = m_Device.Root;
-            return Enumerable.Range(0, root.GetDeviceCountFullConfig())
-                             .Select(root.GetDeviceFullConfig)
-                             .SelectMany(d => Enumerable.Range(0, d.GetComponentCountFullConfig()).Select(d.GetComponentFullConfig))
-                             .OfType<MTBRTCtrlCan29StandAloneRelais>()
-                             .FirstOrDefault(r => r.ID == canId);
+            return m_Device.Root.GetComponentFullConfig(canId) as MTBRTCtrlCan29StandAloneRelais;
         }
     }
 }
