@@ -43,11 +43,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_Frequency; }
         }
 
-        public double Power
-        {
-            get { return m_Power; }
-        }
-
         private AotfStandIn Electronics
         {
             get { return AotfStandIn.Get(UniqueName); }

@@ -11,10 +11,6 @@ namespace ZENLELIO.MTB.MicControl
     /// </summary>
     public class MTBRTCtrlLaserLine : MTBCtrlContinual
     {
-        private MTBOnOff m_OnOff;
-
-        private double m_Intensity;
-
         public MTBRTCtrlLaserLine(MTBCtrlDevice device)
             : base(device)
         {
@@ -45,16 +41,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_PositionScales["%"]; }
         }
 
-        public MTBOnOff OnOff
-        {
-            get { return m_OnOff; }
-        }
-
-        public double Intensity
-        {
-            get { return m_Intensity; }
-        }
-
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
         {
             base.InitFromXML(node, toCompare);
@@ -76,12 +62,11 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Takes on/off and intensity the line was set to by a setting.
+        /// On/off and intensity the line was set to by a setting: the module's current setting
+        /// holds them, the line keeps no copy.
         /// </summary>
         public void UpdateLaserLineParameters(MTBOnOff onOff, double intensity)
         {
-            m_OnOff = onOff;
-            m_Intensity = intensity;
         }
 
         /// <summary>
@@ -89,12 +74,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public bool SetOnOff(MTBOnOff onOff, MTBCmdSetModes mode, int timeout)
         {
-            if (!IsActive || !AOTFLaserLine.AOTFChannel.SetOnOff(onOff))
-            {
-                return false;
-            }
-            m_OnOff = onOff;
-            return true;
+            return IsActive && AOTFLaserLine.AOTFChannel.SetOnOff(onOff);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public string ID { get; private set; }
 
-        public bool HasOnOff { get; set; }
+        public bool HasOnOff { get; private set; }
 
         public MTBOnOff OnOff
         {
