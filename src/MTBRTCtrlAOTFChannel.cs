@@ -87,15 +87,11 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Switches the channel off and unbinds its laser line on both sides.
+        /// Switches the channel off and lets go of its laser line (the caller unbinds the line).
         /// </summary>
         public virtual void ResetAOTFLaserLine()
         {
             SetOnOffCmd(MTBOnOff.Off);
-            if (m_AOTFLaserLine != null && m_AOTFLaserLine.AOTFChannel == this)
-            {
-                m_AOTFLaserLine.AOTFChannel = null;
-            }
             m_AOTFLaserLine = null;
         }
 
