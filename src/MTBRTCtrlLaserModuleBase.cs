@@ -21,8 +21,8 @@ namespace ZENLELIO.MTB.MicControl
     /// &lt;AOTF Class="..." ID="..."&gt;...&lt;/AOTF&gt;...
     /// Settings are queued and applied one after another by an executer thread: each is merged
     /// into the current setting and executed; the module stays busy and its SettledEvent reset
-    /// until the derived class says a setting has settled. Every call checks access and locks
-    /// first.
+    /// until the derived class says a setting has settled. SetSetting, SwitchAllLinesOff and the
+    /// interactive sequence check access and locks first.
     /// </summary>
     public abstract class MTBRTCtrlLaserModule : MTBCtrlComponent
     {
