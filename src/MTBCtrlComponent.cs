@@ -116,8 +116,6 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         protected MTBObservationPathNode m_ObservationPathNode = new MTBObservationPathNode();
 
-        private IMTBSimDevice m_SimulationDevice;
-
         public WaitHandle SettledEvent
         {
             get { return m_SettledEvent; }
@@ -165,12 +163,11 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Binds the component to the simulation object of its device (none when the device runs
-        /// on hardware).
+        /// Would bind the component to the simulation object of its device; the stand-ins in
+        /// stubs/ take the devices' part, so nothing is bound.
         /// </summary>
         protected void InitSimulationComponent(XmlNode node, IMTBSimDevice simulationDevice, string canId, int motorization)
         {
-            m_SimulationDevice = simulationDevice;
         }
 
         /// <summary>
