@@ -168,14 +168,13 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Finds a component of any device by its ID or unique name; null when there is none.
+        /// Finds a component of any device by its ID; null when there is none.
         /// </summary>
         public IMTBComponent GetComponentFullConfig(string id)
         {
             foreach (MTBCtrlDevice device in m_Devices)
             {
-                IMTBComponent component = device.GetComponentFullConfig(id) ??
-                    device.FullConfigComponents.FirstOrDefault(c => c.UniqueName == id);
+                IMTBComponent component = device.GetComponentFullConfig(id);
                 if (component != null)
                 {
                     return component;
