@@ -14,12 +14,9 @@ namespace ZENLELIO.MTB.MicControlKernelCan29
 
         private readonly Dictionary<string, int> m_Positions = new Dictionary<string, int>();
 
-        private Can29Node(string address)
+        private Can29Node()
         {
-            Address = address;
         }
-
-        public string Address { get; private set; }
 
         public string ApplicationName { get; set; }
 
@@ -47,7 +44,7 @@ namespace ZENLELIO.MTB.MicControlKernelCan29
             Can29Node node;
             if (!s_Nodes.TryGetValue(address, out node))
             {
-                node = new Can29Node(address);
+                node = new Can29Node();
                 s_Nodes.Add(address, node);
             }
             return node;
