@@ -109,11 +109,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected virtual bool SetFrequencyCmd(double frequency, double power)
         {
-            Electronics.Frequency = frequency;
-            Electronics.Power = power;
-            m_Frequency = frequency;
-            m_Power = power;
-            return true;
+            return SetFrequencyCmd(frequency) && SetPowerCmd(power);
         }
 
         protected virtual bool SetFrequencyCmd(double frequency)
