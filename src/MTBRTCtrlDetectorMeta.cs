@@ -111,6 +111,15 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// The detector becomes accessible as its device is, also when a subclass's
+        /// InitFromHardware does not ask for it.
+        /// </summary>
+        public override bool FinishInitialization()
+        {
+            return base.InitFromHardware() && base.FinishInitialization();
+        }
+
+        /// <summary>
         /// Reads the high-voltage overload bit of the electronics.
         /// </summary>
         protected void InitHVOverloadFromHardware()

@@ -1,15 +1,18 @@
 namespace ZENLELIO.MTB.MicControl
 {
     using System;
+    using System.Xml;
     using ZENLELIO.MTB.Api;
 
     /// <summary>
-    /// Base of the GDD precompensation of a laser beam: a position (in fs²) within a range that
-    /// the laser reports, its target and settling, and the calibrated position table of the laser.
+    /// Base of the GDD precompensation of a laser beam: a position within a range that the laser
+    /// reports, its target and settling, and the calibrated position table of the laser. The
+    /// position is in fs², or in the unit of a &lt;Scale&gt; (see MTBScale) when the laser's raw
+    /// position is not the unit it reads its curve in.
     /// </summary>
     public abstract class MTBRTCtrlLaserGddPrecompensation : MTBCtrlComponent, IMTBRTLaserGddPrecompensation
     {
-        private static readonly string[] s_Units = { "fs²" };
+        private MTBScale m_Scale;
 
         protected MTBRTCtrlLaserGddPrecompensation(MTBCtrlDevice device)
             : base(device)
@@ -44,6 +47,15 @@ namespace ZENLELIO.MTB.MicControl
 
         public abstract bool ResetPositionTableToDefault();
 
+        public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
+        {
+            base.InitFromXML(node, toCompare);
+            if (node != null && node["Scale"] != null)
+            {
+                m_Scale = MTBScale.FromXml(node["Scale"]);
+            }
+        }
+
         public int GetPosition()
         {
             return ReadPosition();
@@ -55,20 +67,20 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The unit of the given index; null past the last.
+        /// The unit of the given index; null past the only one.
         /// </summary>
         public string GetPositionUnit(int index)
         {
-            return index >= 0 && index < s_Units.Length ? s_Units[index] : null;
+            return index != 0 ? null : m_Scale != null ? m_Scale.Unit : "fs²";
         }
 
         public double GetPosition(string unit)
         {
-            if (Array.IndexOf(s_Units, unit) < 0)
+            if (unit != GetPositionUnit(0))
             {
                 throw new ArgumentException("Unknown unit \"" + unit + "\"", "unit");
             }
-            return ReadPosition();
+            return m_Scale != null ? m_Scale.GetScaledValue(ReadPosition()) : ReadPosition();
         }
 
         /// <summary>

@@ -50,6 +50,7 @@ namespace ZENLELIO.MTB.Tests
                 var quasar = (MTBRTCtrlMetaDetectorQuasar)root.GetComponentFullConfig("MetaQuasar");
                 Assert.True(File.Exists(Path.Combine(directory, "MetaQuasar.xml")));
                 Assert.True(quasar.HasHV);
+                Assert.Equal(quasar.Device.Accessibility, quasar.Accessibility);
                 Assert.Equal(900.0, quasar.FcsVoltage);
                 Assert.Equal(3, DetectorStandIn.Get("Detection.MetaQuasar").Calibration.CalibrationList.Length);
                 Assert.Equal(new[] { 0.0, 0.0, 1.0, 8.0 }, channel1.DigitalOffset);
@@ -73,6 +74,8 @@ namespace ZENLELIO.MTB.Tests
             {
                 var quasar = (MTBRTCtrlMetaDetectorQuasar)root.GetComponentFullConfig("MetaQuasar");
                 Assert.False(quasar.HasHV);
+                Assert.Equal(MTBAccessibility.Readable | MTBAccessibility.Writable | MTBAccessibility.Operational |
+                             MTBAccessibility.MTBHardwareAvailable, quasar.Accessibility);
                 Assert.Equal(750.0, quasar.FcsVoltage);
                 Assert.Equal(820.5, quasar.PhotonCountingVoltage);
                 Assert.Equal(new[] { 2.5, 1.2, 1.0 }, new[] { channel1.NullOffset, channel1.GainCorrection, channel1.DigitalGain });

@@ -129,6 +129,25 @@ namespace ZENLELIO.MTB.Tests
         }
 
         [Fact]
+        public void StoredGddPositionIsInPercentAndTakenBackAtItsWavelength()
+        {
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.SwitchOn(true, 1020)))
+            {
+                IMTBRTLaserGddPrecompensation gdd = system.Get<IMTBRTLaserGddPrecompensation>("Gdd");
+                IMTBRTLaserFeature tuner = system.Get<IMTBRTLaserFeature>("Tuner");
+                Assert.True(gdd.SetPosition(4500, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 4500));
+                Assert.True(gdd.StoreCurrentPosition());
+
+                Assert.True(tuner.SetPosition(900, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("CONT:MTRMOV 55.00", 10000));
+                Assert.True(ChameleonSystem.WaitFor(() => tuner.GetPosition() == 900, 10000));
+                Assert.True(tuner.SetPosition(1020, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Controller.Commands.Count(c => c == "CONT:MTRMOV 45.00") == 2, 10000));
+            }
+        }
+
+        [Fact]
         public void ReadsOutputPowerPumpPowerAndWarmUp()
         {
             using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.OutputPower = 1.234; c.PumpPower = 12.5; }))

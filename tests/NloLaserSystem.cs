@@ -15,10 +15,10 @@ namespace ZENLELIO.MTB.Tests
         private readonly string m_LaserID;
 
         protected NloLaserSystem(string laserClass, string laserID, string laserElements, Action<TController> prepare,
-                                 string deviceElements)
+                                 string deviceElements, string gddElements = "")
         {
             m_LaserID = laserID;
-            Root = TestSystem.Load(Configuration(laserClass, laserID, laserElements, deviceElements));
+            Root = TestSystem.Load(Configuration(laserClass, laserID, laserElements, deviceElements, gddElements));
             Controller = (TController)StringDeviceStandIn.Get("LaserNLO");
             if (prepare != null)
             {
@@ -48,9 +48,10 @@ namespace ZENLELIO.MTB.Tests
 
         /// <summary>
         /// The device "LaserNLO" on the stand-in of TController with the laser of the class, its beam
-        /// "Beam" and all NLO features.
+        /// "Beam" and all NLO features; the GDD feature "Gdd" takes the given elements.
         /// </summary>
-        protected static string Configuration(string laserClass, string laserID, string laserElements, string deviceElements)
+        protected static string Configuration(string laserClass, string laserID, string laserElements, string deviceElements,
+                                              string gddElements = "")
         {
             return "<Device Class='MTBRTCtrlDeviceLaserNLO' ID='LaserNLO'><StandIn>" + typeof(TController).Name + "</StandIn>" +
                    deviceElements +
@@ -60,7 +61,7 @@ namespace ZENLELIO.MTB.Tests
                    "<Feature>BeamOnOff</Feature><Feature>Gdd</Feature><Feature>OutputPower</Feature><Feature>PumpPower</Feature>" +
                    "<Feature>Optimization</Feature></Component>" +
                    "<Component Class='MTBRTCtrlLaserWavelengthTunerNLO' ID='Tuner'/>" +
-                   "<Component Class='MTBRTCtrlLaserGddPrecompensationNLO' ID='Gdd'/>" +
+                   "<Component Class='MTBRTCtrlLaserGddPrecompensationNLO' ID='Gdd'>" + gddElements + "</Component>" +
                    "<Component Class='MTBRTCtrlLaserOutputPowerNLO' ID='OutputPower'/>" +
                    "<Component Class='MTBRTCtrlLaserPumpPowerNLO' ID='PumpPower'/>" +
                    "<Component Class='MTBRTCtrlLaserBeamOnOffNLO' ID='BeamOnOff'><Element Name='Off'/><Element Name='On'/></Component>" +
