@@ -252,6 +252,7 @@ namespace ZENLELIO.MTB.MicControl
                 if ((state & InternalState.Fault) == 0)
                     ReadLastErrorsFromHardware();
                 newState |= InternalState.Fault;
+                ReadShutterFromHardware();
                 SetInternalLaserState(newState);
                 return true;
             }

@@ -136,12 +136,24 @@ namespace ZENLELIO.MTB.Tests
 
             using (ChameleonSystem system = new ChameleonSystem(prepare: c => c.SwitchOn()))
             {
-                Assert.True(system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff").SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["S"] == "1"));
+                IMTBRTLaserBeamOnOff beamOnOff = system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff");
+                IMTBRTLaserTunableBeamShutter shutter = system.Get<IMTBRTLaserTunableBeamShutter>("LaserShutter");
+                Assert.True(beamOnOff.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["S"] == "1" && shutter.GetPosition() == 2));
+                List<string> events = new List<string>();
+                foreach (IMTBRTLaserFeature feature in new IMTBRTLaserFeature[] { beamOnOff, shutter })
+                {
+                    feature.PositionChangedEvent += (c, position) => { lock (events) events.Add(c.ID + " changed " + position); };
+                    feature.PositionSettledEvent += (c, position) => { lock (events) events.Add(c.ID + " settled " + position); };
+                }
                 system.Controller.Fault = "12&Pump diode";
                 Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.MTB_LASER_ERR_FAULT));
                 Assert.True(ChameleonSystem.WaitFor(() => system.Controller["S"] == "0"));
                 Assert.Contains("?F", system.Controller.Commands);
+                // faulted, the laser is polled every 5 s
+                Assert.True(ChameleonSystem.WaitFor(() => beamOnOff.GetPosition() == 1 && shutter.GetPosition() == 1, 15000));
+                string[] expected = { "BeamOnOff changed 1", "BeamOnOff settled 1", "LaserShutter changed 1", "LaserShutter settled 1" };
+                Assert.True(ChameleonSystem.WaitFor(() => { lock (events) return expected.All(events.Contains); }, 15000));
             }
         }
 
