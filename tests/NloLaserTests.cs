@@ -30,7 +30,9 @@ namespace ZENLELIO.MTB.Tests
             {
                 Assert.True(system.Started);
                 MTBCtrlDevice device = system.Laser.Device;
-                Assert.NotNull(device.GetComponent("Tuner"));
+                IMTBRTLaserFeature tuner = system.Get<IMTBRTLaserFeature>("Tuner");
+                Assert.Same(tuner, device.GetComponent("Tuner"));
+                Assert.Equal(800, tuner.GetPosition());
                 foreach (string removed in new[] { "BeamOnOff", "Gdd", "OutputPower", "Optimization", "LaserPower", "LaserShutter", "Warmup" })
                 {
                     Assert.Null(device.GetComponent(removed));
