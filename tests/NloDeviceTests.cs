@@ -24,7 +24,7 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void SendsAndReadsWithTerminationCharAndTimeout()
         {
-            using (MTBCtrlRoot root = TestSystem.Load(Laser(" TerminationChar='0D'", "<Timeout>300</Timeout>")))
+            using (MTBCtrlRoot root = TestSystem.Load(Laser(" TerminationChar='3B'", "<Timeout>300</Timeout>")))
             {
                 MTBRTCtrlDeviceLaserNLO device = Device(root);
                 StringDeviceStandIn laser = StringDeviceStandIn.Get("LaserNLO");
@@ -41,7 +41,7 @@ namespace ZENLELIO.MTB.Tests
                 Assert.True(device.Send("VW=900"));
                 Assert.True(device.SendRead("?VW", out answer));
                 Assert.Equal("900", answer);
-                Assert.Equal(new[] { "VW=900\r", "?VW\r" }, laser.Received);
+                Assert.Equal(new[] { "VW=900;", "?VW;" }, laser.Received);
 
                 Stopwatch watch = Stopwatch.StartNew();
                 Assert.False(device.SendRead("?XX", out answer));

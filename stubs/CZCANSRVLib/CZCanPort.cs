@@ -25,7 +25,7 @@ namespace CZCANSRVLib
         public CZCom_FormatFilter FormatFilter { get; set; }
 
         /// <summary>
-        /// The character that ends an answer of the device; '\0' for none.
+        /// The character that ends a message to and an answer of the device; '\0' for none.
         /// </summary>
         public char TerminationChar { get; set; }
 
@@ -61,7 +61,7 @@ namespace CZCANSRVLib
             }
             if (m_StandIn != null)
             {
-                m_StandIn.Receive(message);
+                m_StandIn.Receive(message, TerminationChar);
             }
             return true;
         }
@@ -78,7 +78,7 @@ namespace CZCANSRVLib
                 return false;
             }
 
-            string reply = m_StandIn != null ? m_StandIn.Receive(message) : null;
+            string reply = m_StandIn != null ? m_StandIn.Receive(message, TerminationChar) : null;
             if (reply == null)
             {
                 Thread.Sleep(timeout > 0 ? timeout : 0);

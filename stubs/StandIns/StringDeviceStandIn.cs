@@ -95,13 +95,14 @@ namespace ZENLELIO.MTB.StandIns
 
         /// <summary>
         /// Takes a string from the port and returns the answer, or null when the device gives none.
+        /// The command ends before the line ends and the port's end-of-message character.
         /// </summary>
-        public string Receive(string message)
+        public string Receive(string message, char terminationChar)
         {
             lock (m_Lock)
             {
                 m_Received.Add(message);
-                return Answer(message.TrimEnd('\r', '\n'));
+                return Answer(message.TrimEnd('\r', '\n', terminationChar));
             }
         }
 
