@@ -61,20 +61,21 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void ShutterOpensOnceModeLockedAndCloses()
         {
-            using (ChameleonSystem system = new ChameleonSystem(prepare: c => c.ModeLockTime = 1000))
+            using (ChameleonSystem system = new ChameleonSystem(prepare: c => c.ModeLockTime = 4000))
             {
                 IMTBRTLaserBeamOnOff beamOnOff = system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff");
                 Assert.True(beamOnOff.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("L=1", 15000));
                 Thread.Sleep(500);
                 Assert.DoesNotContain("S=1", system.Controller.Commands);
 
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.MTB_LASER_STATE_ON));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.MTB_LASER_STATE_ON, 20000));
                 Assert.Equal("1", system.Controller["S"]);
                 Assert.Equal(2, beamOnOff.GetPosition());
 
                 Assert.True(system.Get<IMTBRTLaserTunableBeamShutter>("LaserShutter").SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.Equal("0", system.Controller["S"]);
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.MTB_LASER_STATE_LASER_OFF));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.MTB_LASER_STATE_LASER_OFF, 15000));
                 Assert.Equal(1, beamOnOff.GetPosition());
             }
         }

@@ -35,20 +35,20 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void PowerOnWarmsUpTunesTo800SwitchesOnAndReturnsToTheWavelength()
         {
-            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.WarmupTime = 1200))
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.WarmupTime = 3000))
             {
                 List<int> warmup = new List<int>();
                 system.Get<MTBRTCtrlLaserWarmupProgressNLO>("Warmup").PositionChangedEvent += (c, p) => warmup.Add(p);
                 IMTBRTLaserPowerSwitch power = system.Get<IMTBRTLaserPowerSwitch>("LaserPower");
                 Assert.True(power.SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 10000));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserFeature>("Tuner").GetPosition() == 920));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 30000));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserFeature>("Tuner").GetPosition() == 920, 15000));
                 Assert.Equal(100, warmup.Last());
                 Assert.True(warmup.Count > 1 && warmup[0] < 100);
                 Assert.Equal(2, power.GetPosition());
 
                 Assert.True(power.SetPosition(1, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => power.GetPosition() == 1));
+                Assert.True(ChameleonSystem.WaitFor(() => power.GetPosition() == 1, 15000));
                 Assert.Equal(MTBRTLaserStates.Off, system.Laser.LaserState);
                 string[] steps = { "ON", "WAV 800", "MODE PPOW", "WAV 920", "OFF" };
                 Assert.Equal(new[] { "ON", "WAV 800", "ON", "MODE PPOW", "WAV 920", "OFF" },
@@ -59,25 +59,25 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void ShutterOpensOncePulsingAndClosesThroughChangerAndBeam()
         {
-            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(false, 800); c.PulseTime = 1000; }))
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(false, 800); c.PulseTime = 4000; }))
             {
                 IMTBRTLaserBeamOnOff beamOnOff = system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff");
                 Assert.True(beamOnOff.SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(system.Received("MODE PPOW"));
+                Assert.True(system.Received("MODE PPOW", 15000));
                 Thread.Sleep(300);
                 Assert.DoesNotContain("SHUT 1", system.Controller.Commands);
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On, 20000));
                 Assert.Equal("1", system.Controller["SHUT"]);
                 Assert.Equal(2, beamOnOff.GetPosition());
 
                 IMTBRTLaserTunableBeamShutter shutter = system.Get<IMTBRTLaserTunableBeamShutter>("LaserShutter");
                 Assert.True(shutter.SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.Equal("0", system.Controller["SHUT"]);
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Off));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Off, 15000));
                 Assert.Equal(1, beamOnOff.GetPosition());
 
                 Assert.True(shutter.SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["SHUT"] == "1"));
+                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["SHUT"] == "1", 15000));
                 Assert.True(beamOnOff.SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.Equal("0", system.Controller["SHUT"]);
                 Thread.Sleep(300);

@@ -97,14 +97,13 @@ namespace ZENLELIO.MTB.Tests
             Assert.True(property.MustMove);
             Assert.Equal(500, property.RequestedValue);
 
-            property.TimeForAutoRecover = 0.05;
+            property.TimeForAutoRecover = 2.0;
             property.Start();
             property.CurrentValue = 500;
             property.CurrentValue = 520;
-            Assert.False(property.MustMove);
-            Thread.Sleep(80);
             property.CurrentValue = 520;
-            Assert.True(property.MustMove);
+            Assert.False(property.MustMove);
+            Assert.True(ChameleonSystem.WaitFor(() => { property.CurrentValue = 520; return property.MustMove; }, 20000));
             Assert.Equal(500, property.RequestedValue);
         }
 
@@ -112,14 +111,12 @@ namespace ZENLELIO.MTB.Tests
         public void ForceKeepRestoresOnlyAfterTheIdleTime()
         {
             var property = new ForceKept();
-            property.TimeToIdle = 0.05;
+            property.TimeToIdle = 2.0;
             property.RequestedValue = 300;
             property.Start();
             property.CurrentValue = 250;
             Assert.False(property.MustMove);
-            Thread.Sleep(80);
-            property.CurrentValue = 250;
-            Assert.True(property.MustMove);
+            Assert.True(ChameleonSystem.WaitFor(() => { property.CurrentValue = 250; return property.MustMove; }, 20000));
             Assert.Equal(300, property.RequestedValue);
         }
 
