@@ -76,7 +76,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <summary>
 		/// Whether the controlling device runs in offline mode.
 		/// </summary>
-		protected bool IsOffline
+		protected internal bool IsOffline
 		{
 			get
 			{

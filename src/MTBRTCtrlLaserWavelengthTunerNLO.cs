@@ -18,8 +18,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public override bool FinishInitialization()
         {
-            MTBRTCtrlDeviceLaserNLO device = Laser != null ? Laser.Device as MTBRTCtrlDeviceLaserNLO : null;
-            if (device != null && device.IsOffline)
+            if (Laser != null && Laser.IsOffline)
             {
                 m_OfflineWavelength = (int)Laser.LaserBeams.OfType<MTBRTCtrlLaserBeam>()
                                                 .First(beam => beam.GetFeature<MTBRTCtrlLaserWavelengthTunerNLO>() == this).Wavelength;
