@@ -71,7 +71,7 @@ namespace ZENLELIO.MTB.MicControl
                 if (MustMove)
                 {
                     m_LastRequestedValue = RequestedValue;
-                    m_MovingTimer.Start();
+                    m_MovingTimer.Restart();
                 }
             }
             base.Start();

@@ -6,7 +6,7 @@ namespace ZENLELIO.MTB.MicControl
     /// <summary>
     /// Handles hardware that may change the value on its own. While an expected value is set, the
     /// last started value is restored once readings reach the expected value. Otherwise it is
-    /// restored after drift lasts longer than TimeForAutoRecover.
+    /// restored after drift, once its target was reached, lasts longer than TimeForAutoRecover.
     /// </summary>
     public class HardwarePropertyWithAutoChange : HardwarePropertyWithPolling
     {
@@ -73,7 +73,8 @@ namespace ZENLELIO.MTB.MicControl
                         return;
                     }
 
-                    if (m_LastRequestedValue.HasValue)
+                    // Readings before the started target is reached are travel, not drift.
+                    if (m_LastRequestedValue.HasValue && !base.IsMoving)
                     {
                         if (Math.Abs(m_LastRequestedValue.Value - CurrentValue) <= Tolerance)
                         {

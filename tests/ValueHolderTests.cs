@@ -105,6 +105,20 @@ namespace ZENLELIO.MTB.Tests
             Assert.False(property.MustMove);
             Assert.True(ChameleonSystem.WaitFor(() => { property.CurrentValue = 520; return property.MustMove; }, 20000));
             Assert.Equal(500, property.RequestedValue);
+
+            // Readings on the way to a new target are travel, not drift: the target stays
+            // remembered and is restored after drift once it was reached.
+            var moving = new AutoChanging();
+            moving.RequestedValue = 500;
+            moving.Start();
+            moving.CurrentValue = 100;
+            Thread.Sleep(20);
+            moving.CurrentValue = 200;
+            Assert.False(moving.MustMove);
+            moving.CurrentValue = 500;
+            moving.CurrentValue = 520;
+            Assert.True(ChameleonSystem.WaitFor(() => { moving.CurrentValue = 520; return moving.MustMove; }, 20000));
+            Assert.Equal(500, moving.RequestedValue);
         }
 
         [Fact]
