@@ -363,12 +363,14 @@ namespace ZENLELIO.MTB.MicControl
 			if (ValidatedVersion != String.Empty && HardwareVersion != String.Empty && !ValidatedVersion.Equals(HardwareVersion))
 			{
                 log.WarnFormat("{0}: Hardware version mismatch: is {1}, should be {2}.", ID, HardwareVersion, ValidatedVersion);
+				MTBRTLaserStates laserState;
 				lock (m_LockState)
 				{
-					// ValidatedHardwareVersionMismatch is expected to lie in the persistent bits
-					// so that later state events do not clear it.
-					SetLaserState(m_LaserState | MTBRTLaserStates.ValidatedHardwareVersionMismatch);
+					laserState = m_LaserState;
 				}
+				// ValidatedHardwareVersionMismatch is expected to lie in the persistent bits so that
+				// later state events do not clear it. It is set outside the lock, as events may follow.
+				SetLaserState(laserState | MTBRTLaserStates.ValidatedHardwareVersionMismatch);
             }
 
             m_HasOnOff = false; // yet
@@ -541,6 +543,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
             MTBRTLaserStates prevState = MTBRTLaserStates.None;
             MTBRTLaserStates currState = MTBRTLaserStates.None;
+            bool prevWarmingUp;
 
             lock (m_LockState)
             {
@@ -549,6 +552,9 @@ namespace ZENLELIO.MTB.MicControl
                 // caller can only clear them by writing m_LaserState directly.
                 m_LaserState = (m_LaserState & PersistentStatesMask) | state;
                 currState = m_LaserState;
+                // The warm-up flag changes with the state, under the lock its getters take.
+                prevWarmingUp = m_IsWarmingUp;
+                m_IsWarmingUp = (currState & WarmupStatesMask) != 0;
             }
 
             // Events fire only on an actual change and are raised outside the lock, so subscribers
@@ -563,12 +569,9 @@ namespace ZENLELIO.MTB.MicControl
                 if (prevRadiating != currRadiating)
                     OnLaserOnOffChangedForced(currRadiating ? MTBOnOff.On : MTBOnOff.Off);
 
-                bool prevWarmingUp = m_IsWarmingUp;
-                // m_IsWarmingUp is written outside m_LockState, while the warm-up getters read it
-                // under the lock.
-                m_IsWarmingUp = (currState & WarmupStatesMask) != 0;
-                if (prevWarmingUp != m_IsWarmingUp)
-                    OnWarmingUpChangedForced(m_IsWarmingUp);
+                bool currWarmingUp = (currState & WarmupStatesMask) != 0;
+                if (prevWarmingUp != currWarmingUp)
+                    OnWarmingUpChangedForced(currWarmingUp);
 
                 bool prevChanging = (prevState & SettlingStatesMask) != 0;
                 bool currChanging = (currState & SettlingStatesMask) != 0;

@@ -218,8 +218,8 @@ namespace ZENLELIO.MTB.MicControl
             if (LaserIsTuning)
             {
                 // While the base reports tuning, the device is not queried further and the old
-                // bits are kept with Tuning added.
-                state |= InternalState.Connected | InternalState.Tuning;
+                // hardware bits are kept with Tuning added; the requests stay as they are now.
+                state = (state & ~InternalState.Mask_Requests) | InternalState.Connected | InternalState.Tuning;
                 SetInternalLaserState(state);
                 return true;
             }

@@ -1066,9 +1066,9 @@ namespace ZENLELIO.MTB.MicControl
 
       double value = 0;
 
-      // Parsed with the current culture, unlike the GDD idle time, which uses the invariant
-      // culture. The event gets the value cut down to whole mW.
-      if (!double.TryParse(sdata, out value))
+      // Parsed with the invariant culture, like the GDD idle time. The event gets the value cut
+      // down to whole mW.
+      if (!double.TryParse(sdata, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
       {
         log.ErrorFormat("{0}: Failed to determine output power, wrong response format.", ID);
 

@@ -833,8 +833,8 @@ namespace ZENLELIO.MTB.MicControl
                 m_PumpDither.CurrentValue = dithState;
             }
 
-            // Unlike ReadShutterFromHardware, this does not raise dither events.
-            // CheckPumpDitherState runs only on the async-report path.
+            CheckPumpDitherState();
+
             return true;
         }
 

@@ -1,6 +1,7 @@
 namespace ZENLELIO.MTB.Tests
 {
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Threading;
     using Xunit;
@@ -118,11 +119,20 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void ReadsTheOutputPower()
         {
-            using (ChameleonSystem system = new ChameleonSystem(prepare: c => { c.SwitchOn(); c.OutputPower = 1234.5; }))
+            // The controller's decimal point holds whatever the machine's culture.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                IMTBRTLaserOutputPower power = system.Get<IMTBRTLaserOutputPower>("OutputPower");
-                Assert.True(ChameleonSystem.WaitFor(() => power.GetPosition() == 1234));
-                Assert.Contains("?UF", system.Controller.Commands);
+                using (ChameleonSystem system = new ChameleonSystem(prepare: c => { c.SwitchOn(); c.OutputPower = 1234.5; }))
+                {
+                    IMTBRTLaserOutputPower power = system.Get<IMTBRTLaserOutputPower>("OutputPower");
+                    Assert.True(ChameleonSystem.WaitFor(() => power.GetPosition() == 1234));
+                    Assert.Contains("?UF", system.Controller.Commands);
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 

@@ -172,6 +172,17 @@ namespace ZENLELIO.MTB.Tests
                 Assert.True(ChameleonSystem.WaitFor(() => optimization.GetPosition() == 1));
                 Assert.Equal("0", system.Controller["PDITHER"]);
             }
+
+            // A controller that reports no shutter and servo bits is polled; the dither settles.
+            using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.StatusWithoutShutterAndServo = true; }))
+            {
+                IMTBRTLaserOptimization optimization = system.Get<IMTBRTLaserOptimization>("Optimization");
+                var settled = new List<int>();
+                optimization.PositionSettledEvent += (c, position) => settled.Add(position);
+                Assert.True(optimization.SetPosition(2, MTBCmdSetModes.Default, 0));
+                Assert.True(system.Received("PDITHER 1"));
+                Assert.True(ChameleonSystem.WaitFor(() => settled.Contains(2)));
+            }
         }
 
         [Fact]

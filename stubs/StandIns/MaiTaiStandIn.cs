@@ -101,6 +101,11 @@ namespace ZENLELIO.MTB.StandIns
         public bool KeyLocked { get; set; }
 
         /// <summary>
+        /// True for an older controller whose status word carries no shutter and servo bits.
+        /// </summary>
+        public bool StatusWithoutShutterAndServo { get; set; }
+
+        /// <summary>
         /// Wakes the laser warmed up and, when pulsing is true, pulsing at the wavelength, before a
         /// test starts the controller.
         /// </summary>
@@ -180,9 +185,12 @@ namespace ZENLELIO.MTB.StandIns
         private int Status()
         {
             int status = IsPulsing ? 0x02 : IsEmitting ? 0x01 : 0;
-            status |= m_Values["SHUT"] == "1" ? 0x04 : 0;
             status |= (KeyLocked || Fault != 0) ? 0x10 : 0;
-            status |= m_Values["PDITHER"] == "1" ? 0x20 : 0;
+            if (!StatusWithoutShutterAndServo)
+            {
+                status |= m_Values["SHUT"] == "1" ? 0x04 : 0;
+                status |= m_Values["PDITHER"] == "1" ? 0x20 : 0;
+            }
             return status;
         }
 
