@@ -133,10 +133,15 @@ namespace ZENLELIO.MTB.MicControl
     }
     public bool GetValueRange(string portKey, out object minValue, out object maxValue)
     {
-      // No SVB fallback here: only RT ids return a range.
+      // Like the other port methods, an SVB port key is mapped to its RT id.
       var port = RTWrapperManager.GetRtIoObject(portKey);
       minValue = null;
       maxValue = null;
+      string rtId;
+      if (port == null && SvbKeyToRtIdMapping.TryGetValue(portKey, out rtId))
+      {
+        port = RTWrapperManager.GetRtIoObject(rtId);
+      }
       if (port == null)
       {
         return false;

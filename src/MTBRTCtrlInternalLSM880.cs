@@ -42,7 +42,7 @@ namespace ZENLELIO.MTB.MicControl
 
     public class MTBRTDetectorMetaQuasarCalibration : MTBRTDetectorMetaCalibration
     {
-        private static readonly Version LatestVersion = new Version(1, 0, 1, 0);
+        private static readonly Version LatestVersion = new Version(1, 0, 2, 0);
 
         /// <summary>
         /// A null serial number becomes empty. The calibration list order is fixed: unique data,
@@ -105,14 +105,15 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             // StructureVersion must parse as a Version string, or the constructor throws. Only
-            // versions below LatestVersion get converted.
+            // versions below LatestVersion get converted; 1.0.1.0 and older get the entries added
+            // since.
             Version oldVersion = new Version(CurrentCalibration.CalibrationInformation.StructureVersion);
             if(oldVersion >= LatestVersion)
             {
                 return convertVersion;
             }
 
-            if(oldVersion == new Version(1, 0, 1, 0))
+            if(oldVersion <= new Version(1, 0, 1, 0))
             {
                 MTBRTCalibration currentCalibration = CurrentCalibration;
                 convertVersion = Convert_1_0_1_0(currentCalibration, LatestVersion);

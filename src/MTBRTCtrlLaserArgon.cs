@@ -53,9 +53,10 @@ namespace ZENLELIO.MTB.MicControl
     public int NominalPowerMilliWatts
     {
       get { 
-        // Unlike the other accessors there is no null check, so this throws if the nominal power
-        // DAC was not found.
-        return (int)nominalPowerDac.GetPosition("mW");
+        if (nominalPowerDac != null) {
+          return (int)nominalPowerDac.GetPosition("mW");
+        }
+        return -1;
       }
     }
 

@@ -374,12 +374,11 @@ namespace ZENLELIO.MTB.MicControl
                 log.Debug( "SetLineOnOff(" + line.ID + ") OnOff = " + onOff );
 
             // Switch on the onoffswitch if it is present 
-            if( line.AOTFLaserLine.AOTF.OnOffSwitch != null )
+            if( onOff == MTBOnOff.On && line.AOTFLaserLine.AOTF.OnOffSwitch != null )
                 line.AOTFLaserLine.AOTF.OnOffSwitch.SetOnOff( onOff );
             
-            // The AOTF's shared on/off switch, when present, gets the same state as this single
-            // channel. Switching one line off therefore also switches off that switch for every
-            // line behind the same AOTF.
+            // The AOTF's shared on/off switch, when present, is only switched on here, so the other
+            // lines behind the same AOTF keep their light; it goes off when the module shuts down.
             return line.AOTFLaserLine.AOTFChannel.SetOnOff( onOff );
         }
 
@@ -530,14 +529,13 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>Error flag</returns>
         public override bool InitFromHardware()
         {
-            // The base class reads the hardware only when the configuration is unchanged. When it
-            // has changed, every laser and its first beam are flagged as changed, and false is
-            // returned so the caller reloads the configuration. In that case none of the linking
-            // below runs.
-            if( !ConfigurationHasChanged )
-                base.InitFromHardware();
-
+            // The base class reads the hardware only when the configuration is unchanged, and its
+            // result is returned. When it has changed, every laser and its first beam are flagged
+            // as changed, and false is returned so the caller reloads the configuration. In that
+            // case none of the linking below runs.
             bool success = true;
+            if( !ConfigurationHasChanged )
+                success = base.InitFromHardware();
 
             if( ConfigurationHasChanged )
             {

@@ -571,7 +571,7 @@ namespace ZENLELIO.MTB.MicControl
             // Every blocking wavelength is clamped into [BlockingWavelengthMin,
             // BlockingWavelengthMax]. Order and count are kept here, and only the first two are
             // used later.
-            for (int i = 0; i < blockingWavelengths.Count; i++)
+            for (int i = 0; blockingWavelengths != null && i < blockingWavelengths.Count; i++)
             {
                 double blWavelength = Math.Max(blockingWavelengths[i], this.BlockingWavelengthMin);
                 m_BlockingWavelengthToSetCM.Add(Math.Min(blWavelength, this.BlockingWavelengthMax));
@@ -847,6 +847,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             //Set all other servos to minPosition
+            lock (m_ServoTargetPositions)
             foreach (string name in m_Servos.Keys)
             {
                 // Every servo without a planned target is sent to its minimum raw position. This
@@ -878,7 +879,7 @@ namespace ZENLELIO.MTB.MicControl
             bool break_ = false;
             List<WaitHandle> handles = new List<WaitHandle>();
             //Run servo loop as long as at least one servo is not moved
-            while (m_ServoTargetPositions.Any((kvp) => kvp.Value.MoveDone == false))
+            while (true)
             {
                 // A new command has cleared the flag and is waiting for the lock.
                 if (!m_RunServoMoveLoop)
@@ -887,6 +888,11 @@ namespace ZENLELIO.MTB.MicControl
                 }
                 lock (m_ServoTargetPositions)
                 {
+                    // Read under the lock, which a new command holds while it rebuilds the plan.
+                    if (!m_ServoTargetPositions.Any((kvp) => kvp.Value.MoveDone == false))
+                    {
+                        break;
+                    }
                     handles.Clear();
                     foreach (KeyValuePair<string, ServoTargetPosition> kvp in m_ServoTargetPositions)
                     {
@@ -1047,7 +1053,7 @@ namespace ZENLELIO.MTB.MicControl
             m_WidthSM = width;
 
             m_BlockingWavelengthToSetSM = new List<double>();
-            for (int i = 0; i < blockingWavelengths.Count; i++)
+            for (int i = 0; blockingWavelengths != null && i < blockingWavelengths.Count; i++)
             {
                 double blWavelength = Math.Max(blockingWavelengths[i], this.BlockingWavelengthMin);
                 m_BlockingWavelengthToSetSM.Add(Math.Min(blWavelength, this.BlockingWavelengthMax));
@@ -1120,6 +1126,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             //Set all other servos to minPosition
+            lock (m_ServoTargetPositions)
             foreach (string name in m_Servos.Keys)
             {
                 if (!m_ServoTargetPositions.Keys.Contains(name))

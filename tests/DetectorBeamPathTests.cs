@@ -64,6 +64,9 @@ namespace ZENLELIO.MTB.Tests
             var unique = (MTBRTCalibrationListUniqueData)data.CalibrationList[0];
             unique.CalibrationUniqueDataValues.Find(v => v.Key == "FcsVoltage").Value = "750";
             unique.CalibrationUniqueDataValues.Find(v => v.Key == "PhotonCountingVoltage").Value = "820.5";
+            // stored in the older structure, without the element width that start-up adds back
+            unique.CalibrationUniqueDataValues.RemoveAll(v => v.Key == "ElementWidthNm");
+            data.CalibrationInformation.StructureVersion = "1.0.1.0";
             ((MTBRTCalibrationListMetaDetector)data.CalibrationList[2]).Values.Add(
                 new MTBRTCalibrationListMetaDetectorValue { InputChannelNo = 3, NullOffset = 2.5, GainCorrection = 1.2 });
             Assert.True(calibration.SetCalibration(data, "") && calibration.StoreToFile());
@@ -81,6 +84,9 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(new[] { 2.5, 1.2, 1.0 }, new[] { channel1.NullOffset, channel1.GainCorrection, channel1.DigitalGain });
                 Assert.Equal(new[] { 0.0, 1.0 }, new[] { channel2.NullOffset, channel2.GainCorrection });
                 Assert.Equal(2.5, ((MTBRTCtrlDetector)root.GetComponentFullConfig("ChS1")).NullOffset);
+                string text = File.ReadAllText(Path.Combine(directory, "MetaQuasar.xml"));
+                Assert.Contains("ElementWidthNm", text);
+                Assert.Contains("1.0.2.0", text);
             }
 
             // a file that cannot be read: the voltages and the channels' corrections stay

@@ -36,7 +36,8 @@ namespace ZENLELIO.MTB.Tests
 
         /// <summary>
         /// An RGB module: LaserVis (488, 561) on a CAN relais switch, Laser405 with its shutter on
-        /// a plain switch, a main shutter, an AOTF with three channels on MDS lines 1..3.
+        /// a plain switch, a main shutter, an AOTF on its own plain switch with three channels on MDS
+        /// lines 1..3.
         /// </summary>
         private static string Rgb(string can29 = "<Device Class='MTBCtrlCan29Device' ID='Can29'><Component Class='MTBRTCtrlCan29StandAloneRelais' ID='RelaisVis'/></Device>",
                                   string channels = null, string extraLine = "")
@@ -52,8 +53,8 @@ namespace ZENLELIO.MTB.Tests
                    Line("405") + Line("488") + Line("561") + extraLine +
                    "<Component Class='MTBRTCtrlLaserModuleRGB' ID='LaserModule'><MainShutter>MainShutter</MainShutter>" +
                    "  <OnOffSwitches><OnOffSwitch Class='MTBRTCtrlCanOnOffSwitch' ID='SwitchVis'><CanMtbId>RelaisVis</CanMtbId></OnOffSwitch>" +
-                   "    <OnOffSwitch Class='MTBRTCtrlOnOffSwitch' ID='Switch405'/></OnOffSwitches>" +
-                   "  <AOTF Class='MTBRTCtrlAOTFLsmMds' ID='AOTF'>" + (channels ?? Channel(1) + Channel(2) + Channel(3)) +
+                   "    <OnOffSwitch Class='MTBRTCtrlOnOffSwitch' ID='Switch405'/><OnOffSwitch Class='MTBRTCtrlOnOffSwitch' ID='SwitchAotf'/></OnOffSwitches>" +
+                   "  <AOTF Class='MTBRTCtrlAOTFLsmMds' ID='AOTF'><OnOffSwitch>SwitchAotf</OnOffSwitch>" + (channels ?? Channel(1) + Channel(2) + Channel(3)) +
                    "    <LaserLine BeamID='Beam488' Channel='1' MinFrequency='190' MaxFrequency='210'/>" +
                    "    <LaserLine BeamID='Beam561' Channel='3' MinFrequency='150' MaxFrequency='170'/>" +
                    "    <LaserLine BeamID='Beam405' Channel='3' MinFrequency='215' MaxFrequency='235'/></AOTF></Component>" +
@@ -177,6 +178,11 @@ namespace ZENLELIO.MTB.Tests
                 Assert.True(module.SetLinePosition(line, "A", 25, "%", MTBCmdSetModes.Default, 0));
                 Assert.Equal(MTBOnOff.On, Aotf("Ch3").OnOff);
                 Assert.Equal(25.0, Aotf("Ch3").Intensity);
+                // Another line switched on and off leaves the AOTF's switch on for this one.
+                var line488 = Get<MTBRTCtrlLaserLine>(root, "Line488");
+                Assert.True(module.SetLineOnOff(line488, "A", MTBOnOff.On, MTBCmdSetModes.Default, 0));
+                Assert.True(module.SetLineOnOff(line488, "A", MTBOnOff.Off, MTBCmdSetModes.Default, 0));
+                Assert.Equal(MTBOnOff.On, line.AOTFLaserLine.AOTF.OnOffSwitch.OnOff);
                 Assert.True(module.SetLaserOnOff(laser, "A", MTBOnOff.On, MTBCmdSetModes.Default, 0));
                 Assert.Equal(MTBOnOff.On, laser.GetOnOff());
                 Assert.True(module.SetLaserShutterState(laser, "A", true, MTBCmdSetModes.Default, 0));
