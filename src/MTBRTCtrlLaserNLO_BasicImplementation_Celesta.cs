@@ -543,7 +543,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
             MTBRTLaserStates prevState = MTBRTLaserStates.None;
             MTBRTLaserStates currState = MTBRTLaserStates.None;
-            bool prevWarmingUp;
+            bool prevWarmingUp, currWarmingUp;
 
             lock (m_LockState)
             {
@@ -554,7 +554,7 @@ namespace ZENLELIO.MTB.MicControl
                 currState = m_LaserState;
                 // The warm-up flag changes with the state, under the lock its getters take.
                 prevWarmingUp = m_IsWarmingUp;
-                m_IsWarmingUp = (currState & WarmupStatesMask) != 0;
+                m_IsWarmingUp = currWarmingUp = (currState & WarmupStatesMask) != 0;
             }
 
             // Events fire only on an actual change and are raised outside the lock, so subscribers
@@ -569,7 +569,6 @@ namespace ZENLELIO.MTB.MicControl
                 if (prevRadiating != currRadiating)
                     OnLaserOnOffChangedForced(currRadiating ? MTBOnOff.On : MTBOnOff.Off);
 
-                bool currWarmingUp = (currState & WarmupStatesMask) != 0;
                 if (prevWarmingUp != currWarmingUp)
                     OnWarmingUpChangedForced(currWarmingUp);
 
