@@ -83,7 +83,7 @@ namespace ZENLELIO.MTB.MicControl
 
         internal void OnStatusChange(MTBRTLaserStates state)
         {
-            SetBeamState((MTBRTLaserStates)state);
+            SetBeamState(state);
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            m_Accessibility = ((MTBCtrlComponent)Laser).Accessibility;
+            m_Accessibility = Laser.Accessibility;
 
             return base.FinishInitialization();
         }
