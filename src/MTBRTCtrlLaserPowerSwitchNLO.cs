@@ -33,7 +33,7 @@ namespace ZENLELIO.MTB.MicControl
                     {
                         if ((changerElement as IMTBRTLaserPowerState).State == MTBRTLaserPowerStates.On)
                         {
-                            return (MTBRTLaserPowerStates)MTBRTLaserPowerStates.On;
+                            return MTBRTLaserPowerStates.On;
                         }
                     }
                 }
@@ -55,9 +55,8 @@ namespace ZENLELIO.MTB.MicControl
 
             log.WarnFormat("No elements for laser power state changer, check configuration.");
 
-            // Reached only when no element has a power state; the caller receives the enum value
-            // 0.
-            return 0;
+            // Reached only when no element has a power state; the caller receives Undefined.
+            return MTBRTLaserPowerStates.Undefined;
         }
 
         /// <summary>
