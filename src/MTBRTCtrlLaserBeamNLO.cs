@@ -26,10 +26,10 @@ namespace ZENLELIO.MTB.MicControl
             // Features missing from the device are skipped.
             foreach (string featureID in m_FeatureIDs)
             {
-                IMTBComponent device = m_Device.GetComponentFullConfig(featureID);
-                if(device != null)
+                IMTBComponent feature = m_Device.GetComponentFullConfig(featureID);
+                if(feature != null)
                 {
-                    device.StartMonitoring(clientID);
+                    feature.StartMonitoring(clientID);
                 }
             }
 
@@ -45,10 +45,10 @@ namespace ZENLELIO.MTB.MicControl
 
             foreach (string featureID in m_FeatureIDs)
             {
-                IMTBComponent device = m_Device.GetComponentFullConfig(featureID);
-                if (device != null)
+                IMTBComponent feature = m_Device.GetComponentFullConfig(featureID);
+                if (feature != null)
                 {
-                    device.StopMonitoring(clientID);
+                    feature.StopMonitoring(clientID);
                 }
             }
 
@@ -73,10 +73,10 @@ namespace ZENLELIO.MTB.MicControl
             // others are left untouched.
             foreach (string featureID in m_FeatureIDs)
             {
-                IMTBComponent device = m_Device.GetComponentFullConfig(featureID);
-                if (device != null && device is ILaserFeatureNLO)
+                IMTBComponent feature = m_Device.GetComponentFullConfig(featureID);
+                if (feature != null && feature is ILaserFeatureNLO)
                 {
-                    (device as ILaserFeatureNLO).SetControllingLaser(laser, beamID);
+                    (feature as ILaserFeatureNLO).SetControllingLaser(laser, beamID);
                 }
             }
         }
@@ -120,9 +120,9 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             // remove the rest
-            foreach (var feature in m_FeatureIDs)
+            foreach (var featureID in m_FeatureIDs)
             {
-                m_Device.RemoveComponent(feature);
+                m_Device.RemoveComponent(featureID);
             }
 
             m_FeatureIDs = newFeaturesIDs;
