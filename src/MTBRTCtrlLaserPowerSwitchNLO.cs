@@ -74,8 +74,8 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     if (changerElement is IMTBRTLaserPowerState)
                     {
-                        var pWS = changerElement as IMTBRTLaserPowerState;
-                        powerStates.Add(pWS.State);
+                        var powerState = changerElement as IMTBRTLaserPowerState;
+                        powerStates.Add(powerState.State);
                     }
                 }
             }
@@ -87,13 +87,13 @@ namespace ZENLELIO.MTB.MicControl
             }
             else
             {
-                ZENLELIO.MTB.Api.MTBRTLaserPowerStates[] mTBRTLaserPowerStates = new MTBRTLaserPowerStates[powerStates.Count];
+                ZENLELIO.MTB.Api.MTBRTLaserPowerStates[] validPowerStates = new MTBRTLaserPowerStates[powerStates.Count];
                 for (int i = 0; i < powerStates.Count; i++)
                 {
-                    mTBRTLaserPowerStates[i] = powerStates[i];
+                    validPowerStates[i] = powerStates[i];
                 }
 
-                return mTBRTLaserPowerStates;
+                return validPowerStates;
             }
 
         }
