@@ -62,15 +62,15 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="maxPosition"></param>
         internal void SetGDDRange(int minPosition, int maxPosition)
         {
-            int minADValue = MinPositionADValue;
-            int maxADValue = MaxPositionADValue;
+            int prevMinADValue = MinPositionADValue;
+            int prevMaxADValue = MaxPositionADValue;
 
             MinPositionADValue = minPosition;
             MaxPositionADValue = maxPosition;
 
             // The range-changed event fires only when min or max actually changed.
-            if (minADValue != minPosition ||
-                maxADValue != maxPosition)
+            if (prevMinADValue != minPosition ||
+                prevMaxADValue != maxPosition)
             {
                 MinPositionADValue = minPosition;
                 MaxPositionADValue = maxPosition;
