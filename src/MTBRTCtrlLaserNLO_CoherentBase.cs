@@ -119,12 +119,12 @@ namespace ZENLELIO.MTB.MicControl
       // beam.
       if (!HasGDD)
       {
-        foreach (IMTBRTLaserBeam lb in LaserBeams)
+        foreach (IMTBRTLaserBeam laserBeam in LaserBeams)
         {
-          MTBRTCtrlLaserBeamNLO laser = lb as MTBRTCtrlLaserBeamNLO;
-          if (laser != null)
+          MTBRTCtrlLaserBeamNLO nloBeam = laserBeam as MTBRTCtrlLaserBeamNLO;
+          if (nloBeam != null)
           {
-            laser.DeactivateGddPrecompensation();
+            nloBeam.DeactivateGddPrecompensation();
           }
         }
       }
@@ -574,7 +574,6 @@ namespace ZENLELIO.MTB.MicControl
         return;
       }
 
-      MTBRTCtrlLaserNLO_CoherentBase theLaser = laser;
       int sleepTimeMs = 1000;
 
       try
@@ -583,15 +582,15 @@ namespace ZENLELIO.MTB.MicControl
         {
           // Der DoJob wird bei Bedarf gesetzt, bei einem lokalen Timeout wird zur Überprüfung des Lasers 
           // trotzdem ein Durchlauf ausgeführt.
-          theLaser.m_EventDoJob.WaitOne(sleepTimeMs, true);
+          laser.m_EventDoJob.WaitOne(sleepTimeMs, true);
 
-          theLaser.UpdateLaserStatus();
+          laser.UpdateLaserStatus();
           
           // While the device is tuning, the loop only polls the status every 100 ms and sends
           // nothing else, because the laser refuses other commands during tuning. The stop event
           // is not checked in this branch, so a stop request waits until tuning ends or the Join
           // timeout in Uninitialize runs out.
-          if (theLaser.LaserIsTuning)
+          if (laser.LaserIsTuning)
           {
             sleepTimeMs = 100;
           }
@@ -599,30 +598,30 @@ namespace ZENLELIO.MTB.MicControl
           {
             // UpdateInterval gives 200 ms while a wavelength change is still being confirmed and
             // 1000 ms otherwise, so a settle is noticed sooner.
-            sleepTimeMs = theLaser.UpdateInterval;
+            sleepTimeMs = laser.UpdateInterval;
 
-            theLaser.ControlLaserOnOff();
-            theLaser.ControlShutters();
+            laser.ControlLaserOnOff();
+            laser.ControlShutters();
             // The stop check comes after the on/off and shutter control but before any new
             // wavelength or GDD move, so no new tuning is started once a stop has been requested.
-            if (theLaser.m_EventStopThread.WaitOne(0))
+            if (laser.m_EventStopThread.WaitOne(0))
             {
               break;
             }
 
-            theLaser.ControlWavelength();
-            theLaser.ControlInternalOptimization();
-            theLaser.ControlGddPosition();
-            theLaser.UpdatePower();
+            laser.ControlWavelength();
+            laser.ControlInternalOptimization();
+            laser.ControlGddPosition();
+            laser.UpdatePower();
           }
         }
         // Thread beenden, vor dem Beenden alle Shutter schließen
-        theLaser.CloseAllShutters();
-        theLaser.WaitForShuttersClosed();
+        laser.CloseAllShutters();
+        laser.WaitForShuttersClosed();
       }
       catch (Exception e)
       {
-        log.ErrorFormat("{0}: Worker thread: Caught exception: \"{1}\".", theLaser.ID, e.Message);
+        log.ErrorFormat("{0}: Worker thread: Caught exception: \"{1}\".", laser.ID, e.Message);
       }
 
     }
@@ -1023,15 +1022,15 @@ namespace ZENLELIO.MTB.MicControl
         return false;
       }
 
-      string sdata = string.Empty;
-      if (!m_Communication.SendCommandAndWaitForAnswer(command, out sdata))
+      string answer = string.Empty;
+      if (!m_Communication.SendCommandAndWaitForAnswer(command, out answer))
       {
         log.ErrorFormat("{0}: Failed to send command \"{1}\"", ID, command);
 
         return false;
       }
 
-      if (!Int32.TryParse(sdata, out value))
+      if (!Int32.TryParse(answer, out value))
       {
         log.ErrorFormat("{0}: Failed to send command \"{1}\", wrong response format", ID, command);
         return false;
@@ -1058,8 +1057,8 @@ namespace ZENLELIO.MTB.MicControl
         return false;
       }
 
-      string sdata = string.Empty;
-      if (!m_Communication.SendCommandAndWaitForAnswer("?UF", out sdata))
+      string answer = string.Empty;
+      if (!m_Communication.SendCommandAndWaitForAnswer("?UF", out answer))
       {
         return false;
       }
@@ -1068,7 +1067,7 @@ namespace ZENLELIO.MTB.MicControl
 
       // Parsed with the invariant culture, like the GDD idle time. The event gets the value cut
       // down to whole mW.
-      if (!double.TryParse(sdata, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+      if (!double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
       {
         log.ErrorFormat("{0}: Failed to determine output power, wrong response format.", ID);
 
