@@ -414,9 +414,9 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             if (pphcChanged)
-                OnInternalOptimizationChanged(0, state);
+                OnInternalOptimizationChanged(InternalChangerID_PowerOnOff, state);
             if (pphcSettled)
-                OnInternalOptimizationSettled(0, state);
+                OnInternalOptimizationSettled(InternalChangerID_PowerOnOff, state);
         }
 
         private bool ReadPumpPeakHoldFromHardware()
@@ -522,10 +522,10 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // Get the "Generalized Delay Device"
                 bool hasGdd = false;
-                XmlNode helper = node["GddUnit"];
+                XmlNode gddUnitNode = node["GddUnit"];
                 // A missing or unparsable GddUnit leaves the GDD inactive. The unit is never
                 // switched off here.
-                if ((helper != null) && bool.TryParse(helper.InnerText, out hasGdd))
+                if ((gddUnitNode != null) && bool.TryParse(gddUnitNode.InnerText, out hasGdd))
                 {
                     if (hasGdd)
                     {
@@ -535,8 +535,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             catch (Exception ex)
             {
-                MTBException openEx = new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBException.MTB_UNSPECIFIED_ERROR, ex, "NLO Laser \"" + Name + "\"");
-                throw openEx;
+                throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBException.MTB_UNSPECIFIED_ERROR, ex, "NLO Laser \"" + Name + "\"");
             }
             // Check if the configuration has changed
             if ((compareToMe != null) && (!ConfigurationHasChanged) &&
@@ -581,15 +580,15 @@ namespace ZENLELIO.MTB.MicControl
                     MTBRTCalibrationListUniqueData uniqueData = calibrationData.CalibrationList[i] as MTBRTCalibrationListUniqueData;
                     if (uniqueData != null)
                     {
-                        string str = "";
-                        if (!uniqueData.GetValue("PeakHoldWaitTime", out str))
+                        string value = "";
+                        if (!uniqueData.GetValue("PeakHoldWaitTime", out value))
                             break;
-                        double d = 4.0;
-                        if (!double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+                        double waitTime = 4.0;
+                        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out waitTime))
                             break;
-                        if (!(d > 1.0))
+                        if (!(waitTime > 1.0))
                             break;
-                        m_PumpPeakHold.TimeForAutoRecover = d;
+                        m_PumpPeakHold.TimeForAutoRecover = waitTime;
                         break;
                     }
                 }
