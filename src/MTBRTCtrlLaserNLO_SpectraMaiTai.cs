@@ -21,8 +21,7 @@ namespace ZENLELIO.MTB.MicControl
         private const int InternalChangerID_PowerOnOff = 0;
 
         /// <summary>
-        /// Internal changer ID 1 is the shutter. WriteOnOffForBeam passes the literal 1 for this
-        /// changer, so the two values must stay equal.
+        /// Internal changer ID 1 is the shutter.
         /// </summary>
         private const int InternalChangerID_Shutter = 1;
         
@@ -565,9 +564,9 @@ namespace ZENLELIO.MTB.MicControl
 
             if (oldChangerPos != newChangerPos)
             {
-                OnInternalChangerPositionChanged(0, newChangerPos);
+                OnInternalChangerPositionChanged(InternalChangerID_PowerOnOff, newChangerPos);
 
-                OnInternalChangerPositionSettled(0, newChangerPos);
+                OnInternalChangerPositionSettled(InternalChangerID_PowerOnOff, newChangerPos);
             }
 
             return true;
@@ -1371,14 +1370,13 @@ namespace ZENLELIO.MTB.MicControl
             switch (state)
             {
                 case 0:
-                    // The literal 1 here is InternalChangerID_Shutter.
-                    OnInternalChangerPositionTargetChanged(1, 0);
+                    OnInternalChangerPositionTargetChanged(InternalChangerID_Shutter, 0);
 
                     LaserOff();
                     break;
 
                 case 1:
-                    OnInternalChangerPositionTargetChanged(1, 1);
+                    OnInternalChangerPositionTargetChanged(InternalChangerID_Shutter, 1);
 
                     LaserPowerOn();
 
