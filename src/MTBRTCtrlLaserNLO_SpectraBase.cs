@@ -1096,7 +1096,6 @@ namespace ZENLELIO.MTB.MicControl
 				log.ErrorFormat("Failed to start worker thread: No laser object.");
 				return;
 			}
-			MTBRTCtrlLaserNLO_SpectraBase thiz = laser;
 
 			int timeout = 1000;
 			try
@@ -1105,39 +1104,39 @@ namespace ZENLELIO.MTB.MicControl
 	            while (true)
 	            {
 	                // Wait for do something event or every seconds.
-	                thiz.m_EventDoJob.WaitOne(timeout, true);
+	                laser.m_EventDoJob.WaitOne(timeout, true);
        			
 					// Read current status from hardware.
-					thiz.UpdateLaserStatus();
-					thiz.ControlLaserOnOff();
+					laser.UpdateLaserStatus();
+					laser.ControlLaserOnOff();
 					
-					thiz.ControlShutters();
+					laser.ControlShutters();
 					
 	
 	                // Check if we should stop.
-	                if (thiz.m_EventStopThread.WaitOne(0))
+	                if (laser.m_EventStopThread.WaitOne(0))
 	                {
 	                    break;
 	                }
 	
 	                // Wavelength is handled before GDD; while tuning is busy, CanSetGddPosition
 	                // holds the GDD move back.
-	                thiz.ControlWavelength();
-	                thiz.ControlInternalOptimization();
-	                thiz.ControlGddPosition();
+	                laser.ControlWavelength();
+	                laser.ControlInternalOptimization();
+	                laser.ControlGddPosition();
 	                // Read current status from hardware.
-	                thiz.UpdatePower();
+	                laser.UpdatePower();
 
-                    timeout = thiz.UpdateInterval;
+                    timeout = laser.UpdateInterval;
 	            }
 	            // After stopping is triggered, only close the external and internal
 	            // shutter if they are open.
-	            thiz.CloseAllShutters();
-	            thiz.WaitForShuttersClosed();
+	            laser.CloseAllShutters();
+	            laser.WaitForShuttersClosed();
 			}
 			catch (Exception e)
 			{
-			    log.ErrorFormat("{0}: Worker thread: Caught exception: \"{1}\".", thiz.ID, e.Message);
+			    log.ErrorFormat("{0}: Worker thread: Caught exception: \"{1}\".", laser.ID, e.Message);
 			}
 		}
         /// <summary>
