@@ -203,37 +203,37 @@ namespace ZENLELIO.MTB.MicControl
             lock (m_LockWavelengthAndGdd)
 			{
 				// Update target wavelength.
-				int wavelengthInt = wavelength;
+				int targetWavelength = wavelength;
 				if (!m_Wavelength.IsValid(wavelength))
 				{
-					wavelengthInt = m_Wavelength.MakeValid(wavelength);
+					targetWavelength = m_Wavelength.MakeValid(wavelength);
 					log.ErrorFormat("{0}: Wavelength out of range ({1:D} nm), clipping to {2:D} nm.",
-					                ID, wavelength, wavelengthInt);
+					                ID, wavelength, targetWavelength);
 				}
 				// Offline there is no hardware; the target is taken as reached at once, and both
 				// changed and settled are raised.
 				if (IsOffline)
 				{
-					m_Wavelength.CurrentValue = wavelengthInt;
-					OnWavelengthChanged(0, wavelengthInt);
-					OnWavelengthSettled(0, wavelengthInt);
+					m_Wavelength.CurrentValue = targetWavelength;
+					OnWavelengthChanged(0, targetWavelength);
+					OnWavelengthSettled(0, targetWavelength);
 					DoJob();
 					return true;
 				}
 				if (log.IsDebugEnabled)
 				{
-					log.DebugFormat("{0}: Target wavelength = {1:D} nm", ID, wavelengthInt);
+					log.DebugFormat("{0}: Target wavelength = {1:D} nm", ID, targetWavelength);
 				}
 				// Only the request is stored here; the worker thread sends it in
 				// ControlWavelength.
-				m_Wavelength.RequestedValue = wavelengthInt;
+				m_Wavelength.RequestedValue = targetWavelength;
 				
 				if (HasGDD)
 				{
 					double precomp;
 					// Each wavelength has its own calibrated GDD position, so the GDD target moves
 					// along with the wavelength.
-					if (GetCalibratedGddPositionForWavelength(0, wavelengthInt, out precomp))
+					if (GetCalibratedGddPositionForWavelength(0, targetWavelength, out precomp))
 					{
 						if (log.IsDebugEnabled)
 						{
