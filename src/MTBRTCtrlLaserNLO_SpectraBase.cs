@@ -1015,7 +1015,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             if (HasGDD)
             {
-            	object[] calibrationList = calibrationData != null ? calibrationData.CalibrationList as object[] : null;
+            	object[] calibrationList = calibrationData != null ? calibrationData.CalibrationList : null;
 	            if (calibrationList == null || calibrationList.Length == 0)
         	    {
             	    return true;
