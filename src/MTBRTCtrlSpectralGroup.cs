@@ -137,28 +137,28 @@ namespace ZENLELIO.MTB.MicControl
             newTargetPosition = targetPosition;
             // A target at or below the current raw position is always allowed without any
             // wavelength check. Only moves toward higher raw values are tested for collision.
-            if (((MTBCtrlContinual)m_Servos[servoID]).Position >= targetPosition)
+            if (m_Servos[servoID].Position >= targetPosition)
             {
                 //Only move in / to.
                 return true;
             }
 
             //Target wavelength of servo ID.
-            double waveLength = m_Servos[servoID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlContinual)m_Servos[servoID]).Position);
+            double waveLength = m_Servos[servoID].Calibration.GetWaveLengthFromAbsValue(m_Servos[servoID].Position);
             // The current wavelength is kept separately from the target wavelength. It decides on
             // which side of the opposite servo the new target is searched.
             double targetWavelength = m_Servos[servoID].Calibration.GetWaveLengthFromAbsValue(targetPosition);
 
             string opID = m_Servos[servoID].OppositeServoID;
-            double opWaveLength = m_Servos[opID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlContinual)m_Servos[opID]).Position);
+            double opWaveLength = m_Servos[opID].Calibration.GetWaveLengthFromAbsValue(m_Servos[opID].Position);
             //NullTarget to wavelength.
             double opTargetWavelength = opWaveLength;
             // int.MinValue means the opposite servo has no pending target. In that case its
             // current position stands in for its target, so a move still in progress is judged by
             // where the servo is heading.
-            if (((MTBCtrlComponent)m_Servos[opID]).TargetPosition != int.MinValue)
+            if (m_Servos[opID].TargetPosition != int.MinValue)
             {
-                opTargetWavelength = m_Servos[opID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlComponent)m_Servos[opID]).TargetPosition);
+                opTargetWavelength = m_Servos[opID].Calibration.GetWaveLengthFromAbsValue(m_Servos[opID].TargetPosition);
             }
 
             // The required gap is the sum of both servos' own minimum distances. Example: 5 nm
@@ -236,20 +236,20 @@ namespace ZENLELIO.MTB.MicControl
             // both, so the edges of both pairs are built from four servos.
             string addOpID = m_Servos[addID].OppositeServoID;
 
-            double addWaveLength = m_Servos[addID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlContinual)m_Servos[addID]).Position);
+            double addWaveLength = m_Servos[addID].Calibration.GetWaveLengthFromAbsValue(m_Servos[addID].Position);
             double addTargetWavelength = addWaveLength;
             // The same int.MinValue rule as for the opposite servo applies here: with no pending
             // target, the current position is used.
-            if (((MTBCtrlComponent)m_Servos[addID]).TargetPosition != int.MinValue)
+            if (m_Servos[addID].TargetPosition != int.MinValue)
             {
-                addTargetWavelength = m_Servos[addID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlComponent)m_Servos[addID]).TargetPosition);
+                addTargetWavelength = m_Servos[addID].Calibration.GetWaveLengthFromAbsValue(m_Servos[addID].TargetPosition);
             }
 
-            double addOpWaveLength = m_Servos[addOpID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlContinual)m_Servos[addOpID]).Position);
+            double addOpWaveLength = m_Servos[addOpID].Calibration.GetWaveLengthFromAbsValue(m_Servos[addOpID].Position);
             double addOpTargetWavelength = addOpWaveLength;
-            if (((MTBCtrlComponent)m_Servos[addOpID]).TargetPosition != int.MinValue)
+            if (m_Servos[addOpID].TargetPosition != int.MinValue)
             {
-                addOpTargetWavelength = m_Servos[addOpID].Calibration.GetWaveLengthFromAbsValue(((MTBCtrlComponent)m_Servos[addOpID]).TargetPosition);
+                addOpTargetWavelength = m_Servos[addOpID].Calibration.GetWaveLengthFromAbsValue(m_Servos[addOpID].TargetPosition);
             }
 
             // All eight wavelengths are passed through each servo's LimitWLValue before they are
@@ -1082,16 +1082,16 @@ namespace ZENLELIO.MTB.MicControl
 
                 // The prism offset depends on the slit width. It places the slit relative to the
                 // center wavelength.
-                double prismShortSlitWL = ((MTBRTCtrlPrismServoLSM880)(object)m_Servos["MTBLSM880PrismShort"]).GetSlitDistanceWL(width);
-                double prismLongSlitWL = ((MTBRTCtrlPrismServoLSM880)(object)m_Servos["MTBLSM880PrismLong"]).GetSlitDistanceWL(width);
+                double prismShortSlitWL = ((MTBRTCtrlPrismServoLSM880)m_Servos["MTBLSM880PrismShort"]).GetSlitDistanceWL(width);
+                double prismLongSlitWL = ((MTBRTCtrlPrismServoLSM880)m_Servos["MTBLSM880PrismLong"]).GetSlitDistanceWL(width);
 
                 //Determine the boundaries of the prism backlash across the range
                 double prismRangeUpper = (m_Servos["MTBLSM880PrismShort"].Calibration.GetWaveLengthFromAbsValue(m_Servos["MTBLSM880PrismShort"].MaxPositionADValue)
-                                    - Math.Abs(((MTBRTCtrlWedgeServoLSM880)(object)m_Servos["MTBLSM880WedgeShort"]).LimitWL)
+                                    - Math.Abs(((MTBRTCtrlWedgeServoLSM880)m_Servos["MTBLSM880WedgeShort"]).LimitWL)
                                     + prismShortSlitWL);
 
                 double prismRangeLower = (m_Servos["MTBLSM880PrismLong"].Calibration.GetWaveLengthFromAbsValue(m_Servos["MTBLSM880PrismLong"].MaxPositionADValue)
-                                    + Math.Abs(((MTBRTCtrlWedgeServoLSM880)(object)m_Servos["MTBLSM880WedgeLong"]).LimitWL)
+                                    + Math.Abs(((MTBRTCtrlWedgeServoLSM880)m_Servos["MTBLSM880WedgeLong"]).LimitWL)
                                     - prismLongSlitWL);
 
                 // Centers at or below the middle of the reachable prism range are formed on the
@@ -1103,7 +1103,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     //Configure servos for Short (Wedge) side
                     m_ServoTargetPositions["MTBLSM880PrismShort"] = new ServoTargetPosition("MTBLSM880PrismShort", (int)Math.Round(m_Servos["MTBLSM880PrismShort"].Calibration.GetAbsValueFromWaveLength(centerWavelengthToSet - prismShortSlitWL)));
-                    m_ServoTargetPositions["MTBLSM880WedgeShort"] = new ServoTargetPosition("MTBLSM880WedgeShort", ((MTBRTCtrlWedgeServoLSM880)(object)m_Servos["MTBLSM880WedgeShort"]).GetSlitPosition(width));
+                    m_ServoTargetPositions["MTBLSM880WedgeShort"] = new ServoTargetPosition("MTBLSM880WedgeShort", ((MTBRTCtrlWedgeServoLSM880)m_Servos["MTBLSM880WedgeShort"]).GetSlitPosition(width));
 
                     //Set the apertures in the center of their range
                     double applyWL = centerWavelengthToSet - prismShortSlitWL + ((prismShortSlitWL - width / 2.0) / 2.0);
@@ -1114,7 +1114,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     //Configure servos for Long (Wedge) side
                     m_ServoTargetPositions["MTBLSM880PrismLong"] = new ServoTargetPosition("MTBLSM880PrismLong", (int)Math.Round(m_Servos["MTBLSM880PrismLong"].Calibration.GetAbsValueFromWaveLength(centerWavelengthToSet + prismLongSlitWL)));
-                    m_ServoTargetPositions["MTBLSM880WedgeLong"] = new ServoTargetPosition("MTBLSM880WedgeLong", ((MTBRTCtrlWedgeServoLSM880)(object)m_Servos["MTBLSM880WedgeLong"]).GetSlitPosition(width));
+                    m_ServoTargetPositions["MTBLSM880WedgeLong"] = new ServoTargetPosition("MTBLSM880WedgeLong", ((MTBRTCtrlWedgeServoLSM880)m_Servos["MTBLSM880WedgeLong"]).GetSlitPosition(width));
 
                     //Set the apertures in the center of their range
                     double applyWL = centerWavelengthToSet + prismLongSlitWL - ((prismLongSlitWL - width / 2.0) / 2.0);
@@ -1197,42 +1197,42 @@ namespace ZENLELIO.MTB.MicControl
         {
             // Each handler checks its own servo's new target in the watchdog. The Hashtable
             // argument is not used.
-            CollisionWatchDog("MTBLSM880PinLong", ((MTBCtrlComponent)m_Servos["MTBLSM880PinLong"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880PinLong", m_Servos["MTBLSM880PinLong"].TargetPosition);
         }
 
         private void MTBLSM880PinShort_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880PinShort", ((MTBCtrlComponent)m_Servos["MTBLSM880PinShort"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880PinShort", m_Servos["MTBLSM880PinShort"].TargetPosition);
         }
 
         private void MTBLSM880ApertureLong_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880ApertureLong", ((MTBCtrlComponent)m_Servos["MTBLSM880ApertureLong"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880ApertureLong", m_Servos["MTBLSM880ApertureLong"].TargetPosition);
         }
 
         private void MTBLSM880ApertureShort_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880ApertureShort", ((MTBCtrlComponent)m_Servos["MTBLSM880ApertureShort"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880ApertureShort", m_Servos["MTBLSM880ApertureShort"].TargetPosition);
         }
 
         private void MTBLSM880PrismLong_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880PrismLong", ((MTBCtrlComponent)m_Servos["MTBLSM880PrismLong"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880PrismLong", m_Servos["MTBLSM880PrismLong"].TargetPosition);
         }
 
         private void MTBLSM880PrismShort_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880PrismShort", ((MTBCtrlComponent)m_Servos["MTBLSM880PrismShort"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880PrismShort", m_Servos["MTBLSM880PrismShort"].TargetPosition);
         }
 
         private void MTBLSM880WedgeLong_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880WedgeLong", ((MTBCtrlComponent)m_Servos["MTBLSM880WedgeLong"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880WedgeLong", m_Servos["MTBLSM880WedgeLong"].TargetPosition);
         }
 
         private void MTBLSM880WedgeShort_TargetPositionChangedEvent(Hashtable targetPositions)
         {
-            CollisionWatchDog("MTBLSM880WedgeShort", ((MTBCtrlComponent)m_Servos["MTBLSM880WedgeShort"]).TargetPosition);
+            CollisionWatchDog("MTBLSM880WedgeShort", m_Servos["MTBLSM880WedgeShort"].TargetPosition);
         }
 
         #endregion Events
@@ -1281,7 +1281,7 @@ namespace ZENLELIO.MTB.MicControl
                 // Any failure while setting up the simulation component is reported as an invalid
                 // configuration, with the original exception as inner exception.
                 base.InitSimulationComponent(node, m_Device.SimulationDevice,
-                                             this.CanID.ToString(), (int)m_Motorization);
+                                             this.CanID.ToString(), m_Motorization);
             }
             catch (Exception e)
             {
@@ -1968,7 +1968,7 @@ namespace ZENLELIO.MTB.MicControl
         {   // independant from detector, only depandand for slit width
             double wlApertureShort = m_Servos["MTBLSM880ApertureShort"].Calibration.GetWaveLengthFromAbsValue(
                                           m_Servos["MTBLSM880ApertureShort"].MinPositionADValue);
-            double prismSlitWL = ((MTBRTCtrlPrismServoLSM880)(object)m_Servos["MTBLSM880PrismShort"]).GetSlitDistanceWL(width);
+            double prismSlitWL = ((MTBRTCtrlPrismServoLSM880)m_Servos["MTBLSM880PrismShort"]).GetSlitDistanceWL(width);
             // Example: short aperture minimum 410 nm with a slit offset of 20 gives a lowest
             // center of 430 nm.
             return wlApertureShort + prismSlitWL;
@@ -1982,7 +1982,7 @@ namespace ZENLELIO.MTB.MicControl
         {   // independant from detector, only depandand for slit width
             double wlApertureLong = m_Servos["MTBLSM880ApertureLong"].Calibration.GetWaveLengthFromAbsValue(
                                          m_Servos["MTBLSM880ApertureLong"].MinPositionADValue);
-            double prismSlitWL = ((MTBRTCtrlPrismServoLSM880)(object)m_Servos["MTBLSM880PrismLong"]).GetSlitDistanceWL(width);
+            double prismSlitWL = ((MTBRTCtrlPrismServoLSM880)m_Servos["MTBLSM880PrismLong"]).GetSlitDistanceWL(width);
             // The highest center is the long aperture's minimum-position wavelength minus the long
             // prism's slit offset.
             return wlApertureLong - prismSlitWL;
