@@ -442,7 +442,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             // This is cleared first because the return value below also depends on LastErrorCode,
             // which the worker can set.
-            LastErrorCode = 0;
+            LastErrorCode = MTBExceptionCode.None;
             // A false result here means no usable band. LastErrorCode stays 0 and nothing is
             // started.
             if (!SetLimitedParametersCM(bands, blockingWavelength))
@@ -998,7 +998,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             // Cleared first because the return value below depends on LastErrorCode set by the
             // worker.
-            LastErrorCode = 0;
+            LastErrorCode = MTBExceptionCode.None;
             // This cannot reject a request. The center is always clamped into range, and the width
             // is taken as it is.
             SetLimitedParametersSM(centerWavelength, width, blockingWavelength);
