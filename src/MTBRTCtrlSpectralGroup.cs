@@ -192,7 +192,7 @@ namespace ZENLELIO.MTB.MicControl
 
                 //Try to find a reachable position to avoid collision
                 int tries = 0;
-                double dif;
+                double newWL;
                 double newTargetValue;
                 // If the servo currently sits below the opposite servo, the new target is searched
                 // below the opposite target, and otherwise above it. Each try widens the gap by 1
@@ -205,11 +205,11 @@ namespace ZENLELIO.MTB.MicControl
                     {
                         // tries++ is evaluated after it is read, so the first pass uses exactly
                         // minDistance.
-                        dif = opTargetWavelength - (minDistance + tries++);
+                        newWL = opTargetWavelength - (minDistance + tries++);
                         // The search goes through raw positions, which are integer steps. Rounding
                         // can land inside the gap, and the loop condition re-checks the mapped
                         // wavelength for that reason.
-                        newTargetPosition = (int)Math.Round(m_Servos[servoID].Calibration.GetAbsValueFromWaveLength(dif));
+                        newTargetPosition = (int)Math.Round(m_Servos[servoID].Calibration.GetAbsValueFromWaveLength(newWL));
                         newTargetValue = m_Servos[servoID].Calibration.GetWaveLengthFromAbsValue(newTargetPosition);
                     }
                     while ((opTargetWavelength - newTargetValue < minDistance) && (tries < 5));
@@ -218,8 +218,8 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     do
                     {
-                        dif = opTargetWavelength + (minDistance + tries++);
-                        newTargetPosition = (int)Math.Round(m_Servos[servoID].Calibration.GetAbsValueFromWaveLength(dif));
+                        newWL = opTargetWavelength + (minDistance + tries++);
+                        newTargetPosition = (int)Math.Round(m_Servos[servoID].Calibration.GetAbsValueFromWaveLength(newWL));
                         newTargetValue = m_Servos[servoID].Calibration.GetWaveLengthFromAbsValue(newTargetPosition);
                     }
                     while ((newTargetValue - opTargetWavelength < minDistance) && (tries < 5));
@@ -1316,7 +1316,7 @@ namespace ZENLELIO.MTB.MicControl
                 "MTBLSM880WedgeShort"
             };
 
-            MTBContinualTargetPositionChangedHandler[] componentMTBCollisonWatchdogHandler = new MTBContinualTargetPositionChangedHandler[] {
+            MTBContinualTargetPositionChangedHandler[] collisionWatchdogHandlers = new MTBContinualTargetPositionChangedHandler[] {
                 new MTBContinualTargetPositionChangedHandler(this.MTBLSM880PinLong_TargetPositionChangedEvent),
                 new MTBContinualTargetPositionChangedHandler(this.MTBLSM880PinShort_TargetPositionChangedEvent),
 
@@ -1338,7 +1338,7 @@ namespace ZENLELIO.MTB.MicControl
                 this.m_Servos.Add(componentNames[i], (MTBRTCtrlCoupledServoLSM880)base.Device.Root.GetComponentFullConfig(compName));
                 // Each servo's target change runs the collision watchdog. This covers moves
                 // started outside this class as well.
-                this.m_Servos[componentNames[i]].MTBTargetPositionChangedEvent += componentMTBCollisonWatchdogHandler[i];
+                this.m_Servos[componentNames[i]].MTBTargetPositionChangedEvent += collisionWatchdogHandlers[i];
             }
 
             bool shortDetExists = false;
