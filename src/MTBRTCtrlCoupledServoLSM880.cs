@@ -311,14 +311,14 @@ namespace ZENLELIO.MTB.MicControl
             MTBRTCalibration calibData;
             if (this.m_CalibrationObject.GetCalibration(out calibData))
             {
-                object ullCalibListObject = Array.Find(calibData.CalibrationList,
-                                                       cl => cl is MTBRTCalibrationListUniqueData);
-                if (ullCalibListObject != null)
+                object uniqueDataListObject = Array.Find(calibData.CalibrationList,
+                                                         cl => cl is MTBRTCalibrationListUniqueData);
+                if (uniqueDataListObject != null)
                 {
                     string valueAsString;
                     // LimitWL is stored as a raw motor position and turned into a wavelength
                     // through the calibration.
-                    if (((MTBRTCalibrationListUniqueData) ullCalibListObject).GetValue("LimitWL", out valueAsString))
+                    if (((MTBRTCalibrationListUniqueData) uniqueDataListObject).GetValue("LimitWL", out valueAsString))
                     {
                         int intValue;
                         if(Int32.TryParse(valueAsString, out intValue))
@@ -330,25 +330,25 @@ namespace ZENLELIO.MTB.MicControl
                             log.ErrorFormat("Invalid number format for LimitWL");
                         }
                     }
-                    foreach (MTBRTCalibrationUniqueDataValue uniqueDataValue in ((MTBRTCalibrationListUniqueData) ullCalibListObject).CalibrationUniqueDataValues)
+                    foreach (MTBRTCalibrationUniqueDataValue uniqueDataValue in ((MTBRTCalibrationListUniqueData) uniqueDataListObject).CalibrationUniqueDataValues)
                     {
                         if (uniqueDataValue.Key.StartsWith("SlitPosition"))
                         {
                             // The slit key is the number after the first underscore, e.g.
                             // "SlitPosition_10" gives 10; a key without a numeric part throws.
-                            int slitPosition = Int32.Parse(uniqueDataValue.Key.Split('_')[1]);
+                            int slitWLKey = Int32.Parse(uniqueDataValue.Key.Split('_')[1]);
                             int position;
                             if (Int32.TryParse(uniqueDataValue.Value, out position))
                             {
                                 // A later duplicate key overwrites an earlier one.
-                                m_SlitPositions[slitPosition] = position;
+                                m_SlitPositions[slitWLKey] = position;
                             }
                             else
                             {
                                 log.ErrorFormat("Invalid number format for {0}", uniqueDataValue.Key);
                                 // An unreadable value is stored as position 0, so the slit lookup
                                 // still succeeds.
-                                m_SlitPositions[slitPosition] = 0;
+                                m_SlitPositions[slitWLKey] = 0;
                             }
                         }
                     }
@@ -412,29 +412,29 @@ namespace ZENLELIO.MTB.MicControl
             MTBRTCalibration calibData;
             if (this.m_CalibrationObject.GetCalibration(out calibData))
             {
-                object ullCalibListObject = Array.Find(calibData.CalibrationList,
-                                                       cl => cl is MTBRTCalibrationListUniqueData);
-                if (ullCalibListObject != null)
+                object uniqueDataListObject = Array.Find(calibData.CalibrationList,
+                                                         cl => cl is MTBRTCalibrationListUniqueData);
+                if (uniqueDataListObject != null)
                 {
-                    foreach (MTBRTCalibrationUniqueDataValue uniqueDataValue in ((MTBRTCalibrationListUniqueData) ullCalibListObject).CalibrationUniqueDataValues)
+                    foreach (MTBRTCalibrationUniqueDataValue uniqueDataValue in ((MTBRTCalibrationListUniqueData) uniqueDataListObject).CalibrationUniqueDataValues)
                     {
                         if (uniqueDataValue.Key.StartsWith("SlitDistance"))
                         {
-                            int slitPosition = Int32.Parse(uniqueDataValue.Key.Split('_')[1]);
+                            int slitWLKey = Int32.Parse(uniqueDataValue.Key.Split('_')[1]);
                             double distance;
                             // Parsed with invariant culture, so "30.0" reads the same on any
                             // system locale.
                             if (Double.TryParse(uniqueDataValue.Value, System.Globalization.NumberStyles.Any,
                                                 System.Globalization.NumberFormatInfo.InvariantInfo, out distance))
                             {
-                                m_SlitDistanceWLs[slitPosition] = distance;
+                                m_SlitDistanceWLs[slitWLKey] = distance;
                             }
                             else
                             {
                                 log.ErrorFormat("Invalid number format for {0}", uniqueDataValue.Key);
                                 // An unreadable value is stored as distance 0 so the lookup still
                                 // works.
-                                m_SlitDistanceWLs[slitPosition] = 0;
+                                m_SlitDistanceWLs[slitWLKey] = 0;
                             }
                         }
                     }
