@@ -109,8 +109,7 @@ namespace ZENLELIO.MTB.MicControl
             bool ret = false;
             if (current == new System.Version(1, 0, 0, 0))
             {
-                MTBRTCalibration data = base.CurrentCalibration;
-                ret = this.Convert_1_0_0_0(data, LatestVersion);
+                ret = this.Convert_1_0_0_0(base.CurrentCalibration, LatestVersion);
             }
             return ret;
         }

@@ -58,9 +58,8 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            System.Version current = LatestVersion;
             System.Version actual = new System.Version(base.CurrentCalibration.CalibrationInformation.StructureVersion);
-            if (actual >= current)
+            if (actual >= LatestVersion)
             {
                 return false; //no convertion
             }
@@ -68,8 +67,8 @@ namespace ZENLELIO.MTB.MicControl
             bool ret = false;
             if (actual == new System.Version(1, 0, 0, 0))
             {
-                MTBRTCalibration browse = base.CurrentCalibration;
-                ret = Convert_1_0_0_0(ref browse, current);
+                MTBRTCalibration calibration = base.CurrentCalibration;
+                ret = Convert_1_0_0_0(ref calibration, LatestVersion);
             }
             return ret;
         }

@@ -115,8 +115,7 @@ namespace ZENLELIO.MTB.MicControl
 
             if(oldVersion <= new Version(1, 0, 1, 0))
             {
-                MTBRTCalibration currentCalibration = CurrentCalibration;
-                convertVersion = Convert_1_0_1_0(currentCalibration, LatestVersion);
+                convertVersion = Convert_1_0_1_0(CurrentCalibration, LatestVersion);
             }
             return convertVersion;
         }
@@ -193,14 +192,13 @@ namespace ZENLELIO.MTB.MicControl
             CurrentCalibration.CalibrationList = new object[2];
             CurrentCalibration.CalibrationList[0] = coupledServoNm;
 
-            var uniqueData = AddUniqueData();
-            CurrentCalibration.CalibrationList[1] = uniqueData;
+            CurrentCalibration.CalibrationList[1] = CreateUniqueData();
 
             IsInitialized = true;
             return true;
         }
 
-        private MTBRTCalibrationListUniqueData AddUniqueData()
+        private MTBRTCalibrationListUniqueData CreateUniqueData()
         {
             return new MTBRTCalibrationListUniqueData()
             {
@@ -238,8 +236,7 @@ namespace ZENLELIO.MTB.MicControl
 
             if (oldVersion == new Version(1, 0, 1, 0))
             {
-                var currentCalibration = CurrentCalibration;
-                convertVersion = Convert_1_0_1_0(currentCalibration, LatestVersion);
+                convertVersion = Convert_1_0_1_0(CurrentCalibration, LatestVersion);
             }
 
             return convertVersion;
@@ -282,8 +279,7 @@ namespace ZENLELIO.MTB.MicControl
             var calibrations = calibrationData.CalibrationList.ToList();
             if (!calibrations.Any(l => l is MTBRTCalibrationListUniqueData))
             {
-                var calibrationList = AddUniqueData();
-                calibrations.Add(calibrationList);
+                calibrations.Add(CreateUniqueData());
                 calibrationData.CalibrationList = calibrations.ToArray();
                 calibrationData.CalibrationInformation.StructureVersion = newVersion.ToString(4);
             }
