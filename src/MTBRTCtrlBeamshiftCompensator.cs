@@ -180,7 +180,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return null;
             }
-            return xAxisServo as IMTBContinual;
+            return xAxisServo;
         }
 
         public IMTBContinual GetYPosControl()
@@ -189,7 +189,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return null;
             }
-            return yAxisServo as IMTBContinual;
+            return yAxisServo;
         }
 
         public bool IsCalibrated()

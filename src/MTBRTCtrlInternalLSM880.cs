@@ -481,7 +481,7 @@ namespace ZENLELIO.MTB.MicControl
             MTBRTCtrlMDSController mdsController = null;
             // The cast assumes the laser module's device is an LSM880 laser module device. Any
             // other device type throws InvalidCastException.
-            MTBRTCtrlDeviceMDS mdsDevice = ((MTBRTCtrlDeviceLaserModuleLSM880)((MTBCtrlComponent)LaserModule).Device).MDSDevice;
+            MTBRTCtrlDeviceMDS mdsDevice = ((MTBRTCtrlDeviceLaserModuleLSM880)LaserModule.Device).MDSDevice;
             if (null != mdsDevice)
             {
                 mdsController = mdsDevice.Controller;
@@ -545,7 +545,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             base.Init();
 
-            MTBRTCtrlDeviceMDS mdsDevice = ((MTBRTCtrlDeviceLaserModuleLSM880)((MTBCtrlComponent)LaserModule).Device).MDSDevice;
+            MTBRTCtrlDeviceMDS mdsDevice = ((MTBRTCtrlDeviceLaserModuleLSM880)LaserModule.Device).MDSDevice;
             if (null != mdsDevice)
             {
                 m_MDSController = mdsDevice.Controller;

@@ -63,8 +63,8 @@ namespace ZENLELIO.MTB.MicControl
                         
                         // The FCS and photon counting voltages are only taken from a calibrated
                         // file; otherwise the current values stay.
-                        this.m_FcsVoltage = ((MTBRTDetectorMetaQuasarCalibration)m_CalibrationData).FcsVoltage;
-                        this.m_PhotonCountingVoltage = ((MTBRTDetectorMetaQuasarCalibration)m_CalibrationData).PhotonCountingVoltage;
+                        this.m_FcsVoltage = m_CalibrationData.FcsVoltage;
+                        this.m_PhotonCountingVoltage = m_CalibrationData.PhotonCountingVoltage;
                     }
                     MTBRTCalibration calibrationData;
 
@@ -97,8 +97,8 @@ namespace ZENLELIO.MTB.MicControl
                 // only when calibrated.
                 if (this.IsCalibrated())
                 {
-                    childDetector.NullOffset = ((MTBRTDetectorMetaCalibration)this.m_CalibrationData).GetNullOffset(childDetector.GetInputChannelNo());
-                    childDetector.GainCorrection = ((MTBRTDetectorMetaCalibration)this.m_CalibrationData).GetGainCorrection(childDetector.GetInputChannelNo());
+                    childDetector.NullOffset = this.m_CalibrationData.GetNullOffset(childDetector.GetInputChannelNo());
+                    childDetector.GainCorrection = this.m_CalibrationData.GetGainCorrection(childDetector.GetInputChannelNo());
                 }
 
                 // Every channel starts with digital gain 1.0 and offset 0.0, whatever the
