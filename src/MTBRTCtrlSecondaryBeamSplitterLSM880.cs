@@ -31,17 +31,17 @@ namespace ZENLELIO.MTB.MicControl
         {
             base.InitFromXML(node, toCompare);
 
-            XmlNode transParent = node["TransmissionSuccessor"];
+            XmlNode transmissionNode = node["TransmissionSuccessor"];
             // When a successor element is absent, its ID stays null and the getter returns null.
-            if (transParent != null)
+            if (transmissionNode != null)
             {
-                m_TransmissionSuccessorID = transParent.InnerText + MtbLsmTool.GetMtbIdSuffix(ID);
+                m_TransmissionSuccessorID = transmissionNode.InnerText + MtbLsmTool.GetMtbIdSuffix(ID);
             }
 
-            XmlNode refParent = node["ReflectionSuccessor"];
-            if (refParent != null)
+            XmlNode reflectionNode = node["ReflectionSuccessor"];
+            if (reflectionNode != null)
             {
-                m_ReflectionSuccessorID = refParent.InnerText + MtbLsmTool.GetMtbIdSuffix(ID);
+                m_ReflectionSuccessorID = reflectionNode.InnerText + MtbLsmTool.GetMtbIdSuffix(ID);
             }
         }
 
