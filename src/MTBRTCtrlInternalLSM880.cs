@@ -330,9 +330,9 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public Dictionary<string, int> GetLaserSafetyModeChangerPositions(MTBRTLaserSafetyMode mode)
         {
-            if (laserSafetyModes.TryGetValue(mode, out Dictionary<string, int> safetyModeById))
+            if (laserSafetyModes.TryGetValue(mode, out Dictionary<string, int> changerPositions))
             {
-                return laserSafetyModes[mode];
+                return changerPositions;
             }
 
             return new Dictionary<string, int>();
@@ -569,23 +569,23 @@ namespace ZENLELIO.MTB.MicControl
                 m_fixedChannelAllocation = new System.Collections.Generic.SortedList<string, int>();
                 for (var i = 0; i < m_AOTFLaserLines.Count; i++)
                 {
-                    MTBRTCtrlAOTFLaserLine ll = m_AOTFLaserLines[i];
-                    if (ll.Channel != 0)
+                    MTBRTCtrlAOTFLaserLine laserLine = m_AOTFLaserLines[i];
+                    if (laserLine.Channel != 0)
                     {
                         // find a mathing AOTF Channel
                         for (var j = 0; j < m_AOTFChannels.Count; j++)
                         {
-                            if (m_AOTFChannels[j].AOTFChannelId == ll.Channel)
+                            if (m_AOTFChannels[j].AOTFChannelId == laserLine.Channel)
                             {
                                 // Fixed allocation in emulator mode: the line's configured Channel
                                 // id picks the AOTF channel. Lines with Channel 0 get no channel.
                                 // The inner loop has no break, so every channel whose id matches
                                 // is bound. A second line with the same BeamID makes
                                 // SortedList.Add throw.
-                                m_fixedChannelAllocation.Add(ll.BeamID, m_AOTFChannels[j].AOTFChannelId);
+                                m_fixedChannelAllocation.Add(laserLine.BeamID, m_AOTFChannels[j].AOTFChannelId);
                                 // assign
-                                m_AOTFChannels[j].SetAOTFLaserLine(ll, MTBOnOff.Off, 0);
-                                ll.AOTFChannel = m_AOTFChannels[j];
+                                m_AOTFChannels[j].SetAOTFLaserLine(laserLine, MTBOnOff.Off, 0);
+                                laserLine.AOTFChannel = m_AOTFChannels[j];
                             }
                         }
                     }
@@ -773,8 +773,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 if (calibrationObject.LoadOrCreateCalibration(calibrationFilesDirectory, ID, null) == true)
                 {
-                    var result = calibrationObject.GetCalibration(out var calibrationData);
-                    if (result == true)
+                    if (calibrationObject.GetCalibration(out var calibrationData) == true)
                     {
                         SendCalibrationToHardware(calibrationData);
                     }
