@@ -111,14 +111,14 @@ namespace ZENLELIO.MTB.MicControl
             try
             {
                 // Switch off components
-                if( targetSetting.HasMainShutter && !targetSetting.MainShutter.IsOpen && !((IMTBInternalShutter) m_MainShutter).IsClosed )
-                    ((IMTBInternalShutter) m_MainShutter).Close( MTBCmdSetModes.Default );
+                if( targetSetting.HasMainShutter && !targetSetting.MainShutter.IsOpen && !m_MainShutter.IsClosed )
+                    m_MainShutter.Close( MTBCmdSetModes.Default );
                 for( int i = 0; i < targetSetting.LaserSettings.Count; i++ )
                 {
                     MTBRTLaserSetting setting = targetSetting.LaserSettings.ElementAt( i ).Value;
                     MTBRTCtrlLaser laser = (MTBRTCtrlLaser) m_Device.GetComponent( setting.ID );
-                    if( setting.HasShutter && !setting.ShutterIsOpen && !((IMTBInternalShutter) laser.LaserShutter).IsClosed )
-                        ((IMTBInternalShutter) laser.LaserShutter).Close( MTBCmdSetModes.Default );
+                    if( setting.HasShutter && !setting.ShutterIsOpen && !laser.LaserShutter.IsClosed )
+                        laser.LaserShutter.Close( MTBCmdSetModes.Default );
                 }
                 for( int i = 0; i < targetSetting.LaserSettings.Count; i++ )
                 {
@@ -131,11 +131,11 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     MTBRTLaserSetting setting = targetSetting.LaserSettings.ElementAt( i ).Value;
                     MTBRTCtrlLaser laser = (MTBRTCtrlLaser) m_Device.GetComponent( setting.ID );
-                    if( setting.HasShutter && setting.ShutterIsOpen && !((IMTBInternalShutter) laser.LaserShutter).IsOpen )
-                        ((IMTBInternalShutter) laser.LaserShutter).Open( MTBCmdSetModes.Default );
+                    if( setting.HasShutter && setting.ShutterIsOpen && !laser.LaserShutter.IsOpen )
+                        laser.LaserShutter.Open( MTBCmdSetModes.Default );
                 }
-                if( targetSetting.HasMainShutter && targetSetting.MainShutter.IsOpen && !((IMTBInternalShutter) m_MainShutter).IsOpen )
-                    ((IMTBInternalShutter) m_MainShutter).Open( MTBCmdSetModes.Default );
+                if( targetSetting.HasMainShutter && targetSetting.MainShutter.IsOpen && !m_MainShutter.IsOpen )
+                    m_MainShutter.Open( MTBCmdSetModes.Default );
 
                 // Only lines present in both the current and the target setting are updated.
                 // m_CurrentSetting is written before the hardware calls, so if a call throws, the
@@ -480,11 +480,11 @@ namespace ZENLELIO.MTB.MicControl
             // The default setting and the busy state are updated before the command, so the
             // component shows as busy even if Open or Close returns false.
             laser.LaserShutter.CreateDefaultSetting().IsOpen = open;
-            ((MTBCtrlComponent)laser.LaserShutter).Device.UpdateComponentIsBusy( laser.Shutter.ID, BusyState.ToBeBusy );
+            laser.LaserShutter.Device.UpdateComponentIsBusy( laser.Shutter.ID, BusyState.ToBeBusy );
             if( open )
-                return ((IMTBInternalShutter) laser.LaserShutter).Open( mode );
+                return laser.LaserShutter.Open( mode );
             else
-                return ((IMTBInternalShutter) laser.LaserShutter).Close( mode );
+                return laser.LaserShutter.Close( mode );
         }
 
         /// <summary>
@@ -503,11 +503,11 @@ namespace ZENLELIO.MTB.MicControl
                 log.Debug( "SetMainShutterState open = " + open.ToString() );
 
             m_MainShutter.CreateDefaultSetting().IsOpen = open;
-            ((MTBCtrlComponent) m_MainShutter).Device.UpdateComponentIsBusy( m_MainShutter.ID, BusyState.ToBeBusy );
+            m_MainShutter.Device.UpdateComponentIsBusy( m_MainShutter.ID, BusyState.ToBeBusy );
             if( open )
-                return ((IMTBInternalShutter) MainShutter).Open( mode );
+                return MainShutter.Open( mode );
             else
-                return ((IMTBInternalShutter) MainShutter).Close( mode );
+                return MainShutter.Close( mode );
         }
 
         /// <summary>
@@ -543,8 +543,8 @@ namespace ZENLELIO.MTB.MicControl
                 // beam.
                 for( int i = 0; i < NumberOfLasers; i++ )
                 {
-                    ((MTBCtrlIdent) (MTBRTCtrlLaser) Lasers[i]).ConfigurationHasChanged = true;
-                    ((MTBCtrlIdent) ((MTBRTCtrlLaser) Lasers[i]).LaserBeams[0]).ConfigurationHasChanged = true;
+                    ((MTBRTCtrlLaser) Lasers[i]).ConfigurationHasChanged = true;
+                    ((MTBCtrlIdent) Lasers[i].LaserBeams[0]).ConfigurationHasChanged = true;
                 }
                 return false;
             }
