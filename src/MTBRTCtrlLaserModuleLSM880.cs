@@ -211,8 +211,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>always MTBRTValidationResult.Match</returns>
         public override MTBRTValidationResult Validate( IMTBRTLaserModuleSetting laserModuleSetting )
         {
-            MTBRTValidationResult result = MTBRTValidationResult.Match;
-            return result;
+            return MTBRTValidationResult.Match;
         }
 
         /// <summary>
@@ -222,8 +221,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>always MTBRTValidationResult.Match</returns>
         public override MTBRTValidationResult Validate( IMTBRTLaserModuleSetting[] laserModuleSettings )
         {
-            MTBRTValidationResult result = MTBRTValidationResult.Match;
-            return result;
+            return MTBRTValidationResult.Match;
         }
 
         /// <summary>
@@ -410,8 +408,8 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             // The position is first converted into a raw AD value through the line, then scaled
             // into the value the AOTF channel takes.
-            int intensity = line.GetPositionADValue( position, unit, mode );
-            double iVal = line.IntensityScale.GetScaledValue( intensity );
+            int adValue = line.GetPositionADValue( position, unit, mode );
+            double iVal = line.IntensityScale.GetScaledValue( adValue );
 
             if( MTBRTCtrlLaserModule.TraceSwitch.TraceVerbose )
                 log.Debug( "SetLinePosition(" + line.ID + ") Intensity = " + iVal );
@@ -513,11 +511,11 @@ namespace ZENLELIO.MTB.MicControl
         /// <summary>
         /// Tries every line even after a failure, and returns false if any single line failed.
         /// </summary>
-        protected override bool SwitchAllLinesOffCmd( MTBCmdSetModes mode, int Timeout )
+        protected override bool SwitchAllLinesOffCmd( MTBCmdSetModes mode, int timeout )
         {
             bool ok = true;
             for( int i = 0; i < m_CtrlLaserLines.Count; i++ )
-                if( !m_CtrlLaserLines.ElementAt( i ).Value.SetOnOff( MTBOnOff.Off, mode, Timeout ) )
+                if( !m_CtrlLaserLines.ElementAt( i ).Value.SetOnOff( MTBOnOff.Off, mode, timeout ) )
                     ok = false;
             return ok;
         }
