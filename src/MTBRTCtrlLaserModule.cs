@@ -36,15 +36,15 @@ namespace ZENLELIO.MTB.MicControl
                     foreach (MTBRTCalibrationListAotfLineValue aotfLine in aotfCalibrationValues.Values)
                     {
                         // Laser-Leitung prüfen
-                        MTBRTCtrlAOTFChannel c = aotf.Channels.Values.FirstOrDefault(a => a.AOTFLaserLine != null && a.AOTFLaserLine.Wavelength == aotfLine.WaveLength);
+                        MTBRTCtrlAOTFChannel channel = aotf.Channels.Values.FirstOrDefault(a => a.AOTFLaserLine != null && a.AOTFLaserLine.Wavelength == aotfLine.WaveLength);
                         // Calibration lines whose wavelength matches no channel of this AOTF are
                         // skipped without error.
-                        if (c != null)
+                        if (channel != null)
                         {
                             // set calibration values to AOTF Channel 
-                            c.SetFrequency(aotfLine.Frequency);
+                            channel.SetFrequency(aotfLine.Frequency);
                             // Frequency is set before power for each matched channel.
-                            c.SetPower(aotfLine.Power);
+                            channel.SetPower(aotfLine.Power);
                         }
                     }
                 }
