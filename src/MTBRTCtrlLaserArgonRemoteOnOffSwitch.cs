@@ -40,7 +40,7 @@ namespace ZENLELIO.MTB.MicControl
             if (onOff == MTBOnOff.On)
             {
                 // Restore the last power. 
-                MTBCtrlRoot root = ((MTBCtrlComponent)IoSwitch).Device.Root;
+                MTBCtrlRoot root = IoSwitch.Device.Root;
                 // Every argon laser component of every device under the root gets the power, not
                 // only the one wired to this switch.
                 for (Int32 iDeviceIndex = 0;
@@ -96,7 +96,7 @@ namespace ZENLELIO.MTB.MicControl
                     log.Debug("MTBRTCtrlLaserArgonRemoteOnOffSwitch( " + UniqueName + ").SetStandBy");
                 }
 
-                ((MTBCtrlChanger)m_IoSwitch).SetPosition((short)StandbyPosition, MTBCmdSetModes.Default);
+                m_IoSwitch.SetPosition((short)StandbyPosition, MTBCmdSetModes.Default);
 
                 // Records the time of the switch, just as a regular on/off change would.
                 m_LastSetTime = DateTime.UtcNow;
