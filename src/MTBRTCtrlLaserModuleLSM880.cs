@@ -43,15 +43,15 @@ namespace ZENLELIO.MTB.MicControl
             mergedSetting = (MTBRTLaserModuleSetting) startSetting.Clone();
             if( laserModuleSetting is IMTBRTLaserModuleSetting )
             {
-                IMTBRTLaserModuleSetting laserSetting = laserModuleSetting as IMTBRTLaserModuleSetting;
+                IMTBRTLaserModuleSetting moduleSetting = laserModuleSetting as IMTBRTLaserModuleSetting;
                 for( int i = 0; i < startSetting.LineSettings.Count; i++ )
                 {
                     String lineKey = startSetting.LineSettings.ElementAt( i ).Key;
                     double intensity;
-                    if( laserSetting.GetLineIntensity( lineKey, out intensity ) )
+                    if( moduleSetting.GetLineIntensity( lineKey, out intensity ) )
                         mergedSetting.LineSettings[lineKey].Intensity = intensity;
                     MTBOnOff lineOnOff;
-                    if( laserSetting.GetLineOnOff( lineKey, out lineOnOff ) )
+                    if( moduleSetting.GetLineOnOff( lineKey, out lineOnOff ) )
                     {
                         mergedSetting.LineSettings[lineKey].OnOff = lineOnOff;
                         // Switching a line on also switches on the laser that carries its beam,
