@@ -9,7 +9,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.MicControl;
 
     /// <summary>
-    /// The Chameleon laser with its GDD unit on the Chameleon stand-in (issue 5).
+    /// The Chameleon laser with its GDD unit on the Chameleon stand-in.
     /// </summary>
     public class ChameleonTests
     {

@@ -10,7 +10,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.MicControlKernelMDS;
 
     /// <summary>
-    /// The visible laser module: lines, lasers, shutters, AOTF and its calibration (issue 7).
+    /// The visible laser module: lines, lasers, shutters, AOTF and its calibration.
     /// </summary>
     public class LaserModuleTests
     {

@@ -8,7 +8,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.MicControl;
 
     /// <summary>
-    /// The MaiTai laser with its DeepSee unit on the MaiTai stand-in (issue 6).
+    /// The MaiTai laser with its DeepSee unit on the MaiTai stand-in.
     /// </summary>
     public class MaiTaiTests
     {

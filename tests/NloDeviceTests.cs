@@ -6,7 +6,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.StandIns;
 
     /// <summary>
-    /// The string transport to a laser controller and the NLO laser device (issue 3).
+    /// The string transport to a laser controller and the NLO laser device.
     /// </summary>
     public class NloDeviceTests
     {

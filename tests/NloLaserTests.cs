@@ -8,7 +8,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.MicControl;
 
     /// <summary>
-    /// The NLO laser base, its beams and features and the laser calibration (issue 4), run
+    /// The NLO laser base, its beams and features and the laser calibration, run
     /// through the Chameleon laser.
     /// </summary>
     public class NloLaserTests

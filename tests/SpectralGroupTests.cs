@@ -13,7 +13,7 @@ namespace ZENLELIO.MTB.Tests
     using ZENLELIO.MTB.StandIns;
 
     /// <summary>
-    /// The spectral group with its eight coupled servos and the grating servo (issue 9). Each
+    /// The spectral group with its eight coupled servos and the grating servo. Each
     /// servo runs over 0..3000 steps: short-side servos 400..700 nm, long-side ones 700..400 nm,
     /// the wedges 0..60 nm (short) and 0..-60 nm (long).
     /// </summary>
