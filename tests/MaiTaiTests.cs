@@ -27,7 +27,7 @@ namespace ZENLELIO.MTB.Tests
                 IMTBRTLaserGddPrecompensation gdd = system.Get<IMTBRTLaserGddPrecompensation>("Gdd");
                 Assert.Equal(new[] { 525, 9575 }, new[] { gdd.MinPosition, gdd.MaxPosition });
                 Assert.Equal(4000, gdd.GetPosition());
-                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState ==
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Laser.LaserState ==
                                                         (MTBRTLaserStates.Off | MTBRTLaserStates.ValidatedHardwareVersionMismatch)));
             }
         }
@@ -41,14 +41,14 @@ namespace ZENLELIO.MTB.Tests
                 system.Get<MTBRTCtrlLaserWarmupProgressNLO>("Warmup").PositionChangedEvent += (c, p) => warmup.Add(p);
                 IMTBRTLaserPowerSwitch power = system.Get<IMTBRTLaserPowerSwitch>("LaserPower");
                 Assert.True(power.SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 30000));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserFeature>("Tuner").GetPosition() == 920, 15000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 30000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Get<IMTBRTLaserFeature>("Tuner").GetPosition() == 920, 15000));
                 Assert.Equal(100, warmup.Last());
                 Assert.True(warmup.Count > 1 && warmup[0] < 100);
                 Assert.Equal(2, power.GetPosition());
 
                 Assert.True(power.SetPosition(1, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => power.GetPosition() == 1, 15000));
+                Assert.True(MaiTaiSystem.WaitFor(() => power.GetPosition() == 1, 15000));
                 Assert.Equal(MTBRTLaserStates.Off, system.Laser.LaserState);
                 string[] steps = { "ON", "WAV 800", "MODE PPOW", "WAV 920", "OFF" };
                 Assert.Equal(new[] { "ON", "WAV 800", "ON", "MODE PPOW", "WAV 920", "OFF" },
@@ -66,18 +66,18 @@ namespace ZENLELIO.MTB.Tests
                 Assert.True(system.Received("MODE PPOW", 15000));
                 Thread.Sleep(300);
                 Assert.DoesNotContain("SHUT 1", system.Controller.Commands);
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On, 20000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On, 20000));
                 Assert.Equal("1", system.Controller["SHUT"]);
                 Assert.Equal(2, beamOnOff.GetPosition());
 
                 IMTBRTLaserTunableBeamShutter shutter = system.Get<IMTBRTLaserTunableBeamShutter>("LaserShutter");
                 Assert.True(shutter.SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.Equal("0", system.Controller["SHUT"]);
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Off, 15000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Off, 15000));
                 Assert.Equal(1, beamOnOff.GetPosition());
 
                 Assert.True(shutter.SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Controller["SHUT"] == "1", 15000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Controller["SHUT"] == "1", 15000));
                 Assert.True(beamOnOff.SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.Equal("0", system.Controller["SHUT"]);
                 Thread.Sleep(300);
@@ -91,20 +91,20 @@ namespace ZENLELIO.MTB.Tests
             using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.TuningTime = 1500; }))
             {
                 Assert.True(system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff").SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
 
                 IMTBRTLaserWavelengthTuner tuner = system.Get<IMTBRTLaserWavelengthTuner>("Tuner");
                 List<int> settled = new List<int>();
                 tuner.PositionSettledEvent += (c, position) => settled.Add(position);
                 Assert.True(tuner.SetPosition(1000, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Tuning));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Tuning));
                 Assert.True(system.Received("WAV 1000"));
                 Assert.Empty(settled);
-                Assert.True(ChameleonSystem.WaitFor(() => settled.Contains(1000)));
+                Assert.True(MaiTaiSystem.WaitFor(() => settled.Contains(1000)));
                 Assert.Equal(1000, tuner.GetPosition());
                 // The curve gives 55 at 900 nm and 70 at 1040 nm.
                 Assert.True(system.Received("CONT:MTRMOV 65.71"));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
             }
         }
 
@@ -116,7 +116,7 @@ namespace ZENLELIO.MTB.Tests
                 IMTBRTLaserGddPrecompensation gdd = system.Get<IMTBRTLaserGddPrecompensation>("Gdd");
                 Assert.True(gdd.SetPosition(6000, MTBCmdSetModes.Default, 0));
                 Assert.True(system.Received("CONT:MTRMOV 60.00"));
-                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 6000));
+                Assert.True(MaiTaiSystem.WaitFor(() => gdd.GetPosition() == 6000));
 
                 system.Controller.GddMax = 50.0;
                 Assert.True(gdd.SetPosition(7000, MTBCmdSetModes.Default, 0));
@@ -124,7 +124,7 @@ namespace ZENLELIO.MTB.Tests
                 IList<string> commands = system.Controller.Commands;
                 Assert.Equal(new[] { "CONT:MTRMOV 70.00", "CONT:SLMIN?", "CONT:SLMAX?", "CONT:MTRMOV 50.00" },
                              commands.Skip(commands.IndexOf("CONT:MTRMOV 70.00")).Where(c => !c.StartsWith("CONT:DSMPOS")).Where(c => c.StartsWith("CONT:")).Take(4));
-                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 5000));
+                Assert.True(MaiTaiSystem.WaitFor(() => gdd.GetPosition() == 5000));
             }
         }
 
@@ -136,14 +136,14 @@ namespace ZENLELIO.MTB.Tests
                 IMTBRTLaserGddPrecompensation gdd = system.Get<IMTBRTLaserGddPrecompensation>("Gdd");
                 IMTBRTLaserFeature tuner = system.Get<IMTBRTLaserFeature>("Tuner");
                 Assert.True(gdd.SetPosition(4500, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => gdd.GetPosition() == 4500));
+                Assert.True(MaiTaiSystem.WaitFor(() => gdd.GetPosition() == 4500));
                 Assert.True(gdd.StoreCurrentPosition());
 
                 Assert.True(tuner.SetPosition(900, MTBCmdSetModes.Default, 0));
                 Assert.True(system.Received("CONT:MTRMOV 55.00", 10000));
-                Assert.True(ChameleonSystem.WaitFor(() => tuner.GetPosition() == 900, 10000));
+                Assert.True(MaiTaiSystem.WaitFor(() => tuner.GetPosition() == 900, 10000));
                 Assert.True(tuner.SetPosition(1020, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Controller.Commands.Count(c => c == "CONT:MTRMOV 45.00") == 2, 10000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Controller.Commands.Count(c => c == "CONT:MTRMOV 45.00") == 2, 10000));
             }
         }
 
@@ -152,8 +152,8 @@ namespace ZENLELIO.MTB.Tests
         {
             using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => { c.SwitchOn(true, 800); c.OutputPower = 1.234; c.PumpPower = 12.5; }))
             {
-                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserOutputPower>("OutputPower").GetPosition() == 1234));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Get<IMTBRTLaserPumpPower>("PumpPower").GetPosition() == 12500));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Get<IMTBRTLaserOutputPower>("OutputPower").GetPosition() == 1234));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Get<IMTBRTLaserPumpPower>("PumpPower").GetPosition() == 12500));
                 Assert.Equal(100, system.Get<IMTBRTLaserWarmupProgress>("Warmup").GetPosition());
             }
         }
@@ -166,10 +166,10 @@ namespace ZENLELIO.MTB.Tests
                 IMTBRTLaserOptimization optimization = system.Get<IMTBRTLaserOptimization>("Optimization");
                 Assert.True(optimization.SetPosition(2, MTBCmdSetModes.Default, 0));
                 Assert.True(system.Received("PDITHER 1"));
-                Assert.True(ChameleonSystem.WaitFor(() => optimization.GetPosition() == 2));
+                Assert.True(MaiTaiSystem.WaitFor(() => optimization.GetPosition() == 2));
                 Assert.True(optimization.SetPosition(1, MTBCmdSetModes.Default, 0));
                 Assert.True(system.Received("PDITHER 0"));
-                Assert.True(ChameleonSystem.WaitFor(() => optimization.GetPosition() == 1));
+                Assert.True(MaiTaiSystem.WaitFor(() => optimization.GetPosition() == 1));
                 Assert.Equal("0", system.Controller["PDITHER"]);
             }
 
@@ -181,7 +181,7 @@ namespace ZENLELIO.MTB.Tests
                 optimization.PositionSettledEvent += (c, position) => settled.Add(position);
                 Assert.True(optimization.SetPosition(2, MTBCmdSetModes.Default, 0));
                 Assert.True(system.Received("PDITHER 1"));
-                Assert.True(ChameleonSystem.WaitFor(() => settled.Contains(2)));
+                Assert.True(MaiTaiSystem.WaitFor(() => settled.Contains(2)));
             }
         }
 
@@ -190,16 +190,16 @@ namespace ZENLELIO.MTB.Tests
         {
             using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.KeyLocked = true))
             {
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.KeyLocked));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.KeyLocked));
                 Assert.Equal(MTBRTLaserStates.KeyLocked, system.Laser.LaserState);
             }
 
             using (MaiTaiSystem system = new MaiTaiSystem(prepare: c => c.SwitchOn(true, 800)))
             {
                 Assert.True(system.Get<IMTBRTLaserBeamOnOff>("BeamOnOff").SetPosition(2, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.On));
                 system.Controller.Fault = 42;
-                Assert.True(ChameleonSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Error));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Beam.State == MTBRTLaserStates.Error));
                 Assert.Equal(MTBRTLaserStates.Error, system.Laser.LaserState);
                 Assert.Contains("SYST:ERR?", system.Controller.Commands);
                 // The fault forces the shutter closed.
@@ -215,10 +215,10 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Null(system.Laser.Device.GetComponent("Gdd"));
                 Assert.True(system.Get<IMTBRTLaserPowerSwitch>("LaserPower").SetPosition(2, MTBCmdSetModes.Default, 0));
                 IMTBRTLaserFeature tuner = system.Get<IMTBRTLaserFeature>("Tuner");
-                Assert.True(ChameleonSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 8000));
+                Assert.True(MaiTaiSystem.WaitFor(() => system.Laser.LaserState == MTBRTLaserStates.On, 8000));
                 Assert.True(system.Received("WAV 920"));
                 Assert.True(tuner.SetPosition(1000, MTBCmdSetModes.Default, 0));
-                Assert.True(ChameleonSystem.WaitFor(() => tuner.GetPosition() == 1000));
+                Assert.True(MaiTaiSystem.WaitFor(() => tuner.GetPosition() == 1000));
                 Assert.DoesNotContain(system.Controller.Commands, c => c.StartsWith("CONT:"));
             }
         }
