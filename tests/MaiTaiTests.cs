@@ -28,7 +28,7 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(new[] { 525, 9575 }, new[] { gdd.MinPosition, gdd.MaxPosition });
                 Assert.Equal(4000, gdd.GetPosition());
                 Assert.True(MaiTaiSystem.WaitFor(() => system.Laser.LaserState ==
-                                                        (MTBRTLaserStates.Off | MTBRTLaserStates.ValidatedHardwareVersionMismatch)));
+                                                     (MTBRTLaserStates.Off | MTBRTLaserStates.ValidatedHardwareVersionMismatch)));
             }
         }
 
